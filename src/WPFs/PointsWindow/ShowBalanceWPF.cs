@@ -1,0 +1,40 @@
+namespace LormeDor.Plugins.Front.JoinLeader.WPFs.PointsWindow
+{
+    using LormeDor.Plugins.Front.JoinLeader.WPFs.FindClient.DTOs;
+    using LormeDor.Plugins.Front.JoinLeader.WPFs.PointsWindow.DTOs;
+    using Resto.Front.Api.UI;
+
+    /// <summary>
+    /// Shows the balance window modally and returns the choice made in it.
+    /// </summary>
+    public class ShowBalanceWPF
+    {
+        /// <summary>
+        /// Значение в котором возвращаем либо инфу о списываемых баллах у клиента, либо null
+        /// </summary>
+        public static BalanceClientDTO BalanceClient;
+
+        /// <summary>
+        /// Reads the static BalanceClient after the dialog closes. Every button in the window
+        /// writes it (null on close), but an error path or an early close can leave a value from an
+        /// earlier call.
+        /// </summary>
+        public static BalanceClientDTO ShowPopup((Resto.Front.Api.Data.Orders.IOrder, IViewManager) obj, ClientInfo clientInfo, bool? bonusesArePresent = null)
+        {
+            //Диспетчер UI из основного потока выполняет callback, используя способ переключения контекста калбэка
+            UiDispatcher.DispatcherCallback(delegate
+            {
+                CheckBalanceWPF checkBalanceWPF = new CheckBalanceWPF(obj, clientInfo, bonusesArePresent)
+                {
+                    AllowsTransparency = true,
+                    Owner = null,
+                    Topmost = true
+                };
+                // ShowDialog blocks until the window closes, so BalanceClient is set by the time
+                // the method returns.
+                checkBalanceWPF.ShowDialog();
+            });
+            return BalanceClient;
+        }
+    }
+}
