@@ -6,14 +6,12 @@ using System.Reactive.Disposables;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Exceptions;
 using System.Windows.Threading;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.UI;
 using LormeDor.Plugins.Front.JoinLeader.DTOs;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using LormeDor.Plugins.Front.JoinLeader.Observers;
@@ -95,6 +93,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 ProductCookingPlaceTypes = new SerializableCache<Guid, ProductWithCookingPlaceType>(_pluginDataStorageDirectoryPath + "\\productsCache.json", Formatting.None);
                 CookingPlaceTypes = new SerializableCache<Guid, CookingPlaceType>(_pluginDataStorageDirectoryPath + "\\cookingPlaceTypesCache.json", Formatting.None);
                 SplittedOrders = new SerializableCache<Guid, SplittedOrder>(_pluginDataStorageDirectoryPath + "\\splittedOrders.json", Formatting.None, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+                SplittedOrders.OnLog += SplittedOrders_OnLog;
                 PaymentStorage = new SerializableCache<Guid, ClientOrderPaymentItem>(_pluginDataStorageDirectoryPath + "\\paymentStorage.json", Formatting.None);
 
                 // Split order records are only useful within one cash session, so they are cleared

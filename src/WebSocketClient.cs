@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using AustinHarris.JsonRpc;
 using LormeDor.Plugins.Front.JoinLeader.Properties;
-using LormeDor.Plugins.Front.JoinLeader.WebSocket;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
@@ -82,6 +81,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 TimerCallback tm = new TimerCallback(ConnectionCheck);
                 // The first check runs 5 seconds after start, then once per configured period.
                 _checkConnection = new Timer(tm, null, 5000, _timerCallBackTimeOut);
+                _pingConnectionWS = new Timer(BackgroundPingConnection, null, _timerCallBackTimeOut, _timerCallBackTimeOut);
 
                 //Just debug info
                 if (_ws.IsAlive)

@@ -51,7 +51,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
             if (AppSettings.Default.EnableDeliveryCheckin)
             {
                 // The bonus payment type is looked up once here; without it neither the guest
-                // lookup nor the payment screen handler is subscribed.
+                // lookup, the payment screen handler nor the cheque handler is subscribed.
                 _joinLeaderbonuses = PluginContext.Operations.TryGetPaymentTypeById(AppSettings.Default.DefaultPaymentTypeId);
 
                 if (_joinLeaderbonuses != null)
@@ -62,6 +62,8 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
 
                     _subscriptions.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(
                         NavigatingToPaymentScreen));
+
+                    _subscriptions.Add(PluginContext.Notifications.BeforeDoCheque.Subscribe(BeforeDoCheque));
                 }
                 else
                 {
@@ -87,7 +89,8 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                         CrmId = "11",
                         SumOrder = obj.Order.ResultSum,
                     };
-                    var paymentItem = obj.Order.Payments.FirstOrDefault(item => item.Id == _joinLeaderbonuses.Id);
+                    // The bonus payment is the one of the bonus payment type.
+                    var paymentItem = obj.Order.Payments.FirstOrDefault(item => item.Type.Id == _joinLeaderbonuses.Id);
 
                     if (paymentItem != null)
                     {
@@ -124,10 +127,10 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
         {
             try
             {
-                // Skips orders that already carry a bonus payment, so coming back to the payment
-                // screen does not add a second one.
+                // Skips orders that already carry a payment of the bonus type, so coming back to the
+                // payment screen does not add a second one.
                 if (_bonusDelivery.TryGetValue(obj.orderStub.Id, out var clientInfo) &&
-                    !obj.orderStub.Payments.Any(item => item.Id == _joinLeaderbonuses.Id))
+                    !obj.orderStub.Payments.Any(item => item.Type.Id == _joinLeaderbonuses.Id))
                 {                    
                     var order = (IOrder)obj.orderStub;
                     decimal hundred = 100;

@@ -6,7 +6,6 @@ using LormeDor.Plugins.Front.JoinLeader.Properties;
 using LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.DTOs;
 using Newtonsoft.Json;
 using Resto.Front.Api;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;

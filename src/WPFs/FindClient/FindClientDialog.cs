@@ -1,6 +1,5 @@
 namespace LormeDor.Plugins.Front.JoinLeader.WPFs.FindClient
 {
-    using LormeDor.Plugins.Front.JoinLeader.HttpRequests;
     using LormeDor.Plugins.Front.JoinLeader.WPFs.FindClient.DTOs;
     using Newtonsoft.Json;
     using Resto.Front.Api.Data.Orders;
