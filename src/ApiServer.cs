@@ -164,7 +164,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
 
                 }
                 PluginContext.Log.Info("request.GetResponse();");
-                var response = request.GetResponse();
+                using var response = request.GetResponse();
                 var responseInString = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
 
@@ -173,7 +173,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 // the report.
                 var logoutRequest = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/logout?key={trnTocken}");
                 logoutRequest.Timeout = 1000;
-                logoutRequest.GetResponse();
+                logoutRequest.GetResponse().Close();
 
 
                 PluginContext.Log.Info("DeserializeObject (Olap)");
@@ -220,7 +220,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 PluginContext.Log.Info("========================================");
 
 
-                var response = request.GetResponse();
+                using var response = request.GetResponse();
                 var responseInString = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
                 productsList = JsonConvert.DeserializeObject<List<ProductWithCookingPlaceType>>(responseInString);
@@ -269,7 +269,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 PluginContext.Log.Info("========================================");
 
 
-                var response = request.GetResponse();
+                using var response = request.GetResponse();
                 var responseInString = new StreamReader(response.GetResponseStream()).ReadToEnd();
                 cookingPlaceTypes = JsonConvert.DeserializeObject<List<CookingPlaceType>>(responseInString);
                 PluginContext.Log.Info($"GetCookingPlaceTypes: Collected {cookingPlaceTypes.Count} cookingPlaceTypes");
@@ -308,7 +308,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 PluginContext.Log.Info("========================================");
 
 
-                var response = request.GetResponse();
+                using var response = request.GetResponse();
                 var token = new StreamReader(response.GetResponseStream()).ReadToEnd();
 
                 PluginContext.Log.Info("Token received");
@@ -337,7 +337,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 PluginContext.Log.Info($"ContentType: {request.ContentType}");
                 PluginContext.Log.Info("========================================");
 
-                var responce = request.GetResponse() as HttpWebResponse;
+                using var responce = request.GetResponse() as HttpWebResponse;
 
                 return responce?.StatusCode == HttpStatusCode.OK;
             }

@@ -61,18 +61,6 @@ namespace Resto.Front.Api.InMemory
         /// <summary>Answers for the dialogs, taken in order: an IInputDialogResult or null, or a bool.</summary>
         public Queue<object> DialogAnswers { get; } = new Queue<object>();
 
-        // Data of the front.
-        public Order AddOrder(decimal sum, int tableNumber = 0, OrderStatus status = OrderStatus.New)
-        {
-            var order = new Order { Number = Orders.Count + 1, Status = status, Waiter = Users.FirstOrDefault() };
-            if (Products.Any())
-                order.ItemList.Add(new OrderProductItem { Product = Products[0], Amount = 1, Price = sum });
-            var table = Sections.SelectMany(s => s.TableList).FirstOrDefault(t => t.Number == tableNumber);
-            if (table != null) order.TableList.Add(table);
-            Orders.Add(order);
-            return order;
-        }
-
         // Buttons, notifications and screens that a caller can press or raise.
         public void PressPluginMenuButton(string caption) => PluginMenuButtons[caption]((this, this));
         public void PressOrderEditButton(string caption, Guid orderId) => OrderEditButtons[caption]((GetOrderById(orderId), this, this));
