@@ -151,11 +151,10 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 foreach (var splittedOrderInfo in currentSplittedOrder.SplittedOrdersInfos)
                 {
                     var currentOrder = obj.operationService.GetOrderById(splittedOrderInfo.SplittedOrderId);
-                    // Only this part's payments are checked for emptiness; the deleted items are
-                    // still taken from the order the button was pressed on.
+                    // Each part's own bonus payments are deleted from it.
                     if (currentOrder.Payments != null && currentOrder.Payments.Count() > 0)
                     {
-                        foreach (var payment in obj.order.Payments.Where(p => pluginPaymentTypes.Any(a => a == p.Type.Id)))
+                        foreach (var payment in currentOrder.Payments.Where(p => pluginPaymentTypes.Any(a => a == p.Type.Id)))
                         {
                             currentOrder = obj.operationService.GetOrderById(splittedOrderInfo.SplittedOrderId);
                             obj.operationService.DeletePaymentItem(payment, currentOrder, PluginContext.Operations.AuthenticateByPin("SERVICE_PIN_PLACEHOLDER"));
