@@ -84,6 +84,7 @@ namespace JoinLeader.Tests
                 typeof(HttpClientJoinLeader).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Loyalty.Transactions.Clear();
             Loyalty.DeliveryReports.Clear();
+            lock (Remote.Received) Remote.Received.Clear();
             return front;
         }
 
