@@ -175,19 +175,19 @@ namespace Resto.Front.Api.InMemory
 
         public IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback)
         {
-            PluginMenuButtons.Add(caption, x => callback(x));
+            PluginMenuButtons[caption] = x => callback(x);
             return Disposable.Create(() => PluginMenuButtons.Remove(caption));
         }
 
         public IDisposable AddButtonToOrderEditScreen(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback)
         {
-            OrderEditButtons.Add(caption, x => callback(x));
+            OrderEditButtons[caption] = x => callback(x);
             return Disposable.Create(() => OrderEditButtons.Remove(caption));
         }
 
         public (Guid buttonId, IDisposable subscription) AddButtonToPaymentScreen(string caption, bool isChecked, bool isEnabled, Action<(IOrder order, IOperationService os, IViewManager vm, (Guid buttonId, string caption, bool isChecked, string iconGeometry) state)> callback)
         {
-            PaymentScreenButtons.Add(caption, x => callback(x));
+            PaymentScreenButtons[caption] = x => callback(x);
             return (Guid.NewGuid(), Disposable.Create(() => PaymentScreenButtons.Remove(caption)));
         }
 
