@@ -22,16 +22,13 @@ namespace AustinHarris.JsonRpc
     {
         public JsonRpcException(int code, string message, object data) : base(message)
         {
-            code_ = code;
-            data_ = data;
+            Code = code;
+            Data = data;
         }
 
-        private readonly int code_;
-        private readonly object data_;
+        public int Code { get; }
 
-        [JsonProperty("code")] public int Code => code_;
-        [JsonProperty("message")] public new string Message => base.Message;
-        [JsonProperty("data")] public new object Data => data_;
+        public new object Data { get; }
     }
 
     public abstract class JsonRpcService
