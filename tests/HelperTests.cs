@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using LormeDor.Plugins.Front.JoinLeader.Extensions;
 using LormeDor.Plugins.Front.JoinLeader.Helpers;
 using LormeDor.Plugins.Front.JoinLeader.Logger;
@@ -41,7 +42,7 @@ namespace JoinLeader.Tests
                 $"WARN [Tests:{nameof(LoggerTagsClassCallerAndOrderReference)}] late (O #{order.Number}-1a2b..9f0e)",
                 $"ERROR [Tests:{nameof(LoggerTagsClassCallerAndOrderReference)}] failed (O-1a2b..9f0e)",
                 $"INFO [Tests:{nameof(LoggerTagsClassCallerAndOrderReference)}] no order",
-            }, front.LogLines);
+            }, front.Log().Where(l => l.Contains("[Tests:")));
         }
 
         [Fact]
@@ -52,7 +53,7 @@ namespace JoinLeader.Tests
 
             PluginContext.Operations = null;
             Assert.Throws<NullReferenceException>(() => CredentialsHelper.GetCredentials());
-            Assert.Contains(front.LogLines, l => l.StartsWith("ERROR [CredentialsHelper:GetCredentials]") && l.Contains("authentication by pin code failed"));
+            Assert.Contains(front.Log(), l => l.StartsWith("ERROR [CredentialsHelper:GetCredentials]") && l.Contains("authentication by pin code failed"));
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace JoinLeader.Tests
                 Assert.Equal("testConnection", (string)Remote.WaitFor(m => (string)m["method"] == "Ping")["params"]["message"]);
 
                 front.PressPluginMenuButton(Resources.RestartWebSocketClient);
-                Assert.True(TestHost.WaitUntil(() => Remote.Connections == 0));
+                Assert.True(TestHost.WaitUntil(() => front.Log().Contains("INFO Connection restored!")));
                 lock (Remote.Received) Remote.Received.Clear();
                 Assert.NotNull(Remote.WaitFor(m => (string)m["method"] == "Ping"));
                 Assert.Equal(1, Remote.Connections);
@@ -208,8 +208,8 @@ namespace JoinLeader.Tests
                 Assert.Equal(2, Remote.WaitFor(m => (string)m["method"] == "GetTables")["params"].Count());
                 Assert.Equal("Hall", (string)Remote.WaitFor(m => (string)m["method"] == "GetHalls")["params"].Single()["name"]);
                 foreach (var method in new[] { "GetUsers", "GetAllProducts", "GetActiveTables" })
-                    Assert.Contains(front.LogLines, l => l.Contains($"\"method\":\"{method}\""));
-                var orders = front.LogLines.Single(l => l.Contains("\"method\":\"GetOrders\""));
+                    Assert.Contains(front.Log(), l => l.Contains($"\"method\":\"{method}\""));
+                var orders = front.Log().Single(l => l.Contains("\"method\":\"GetOrders\""));
                 Assert.Contains(order.Id.ToString(), orders);
             }
         }

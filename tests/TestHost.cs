@@ -88,6 +88,12 @@ namespace JoinLeader.Tests
             return front;
         }
 
+        /// <summary>The log so far; the websocket client's timers write to it from their own threads.</summary>
+        public static string[] Log(this InMemoryFront front)
+        {
+            lock (front.LogLines) return front.LogLines.ToArray();
+        }
+
         public static PaymentType Cash(this InMemoryFront front) => front.PaymentTypes[0];
         public static PaymentType Card(this InMemoryFront front) => front.PaymentTypes[1];
         public static PaymentType Bonus(this InMemoryFront front) => front.PaymentTypes[2];
