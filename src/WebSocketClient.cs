@@ -110,7 +110,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 { "message", "testConnection" }
             };
             RpcRequestConstructor<Dictionary<string, string>> pingRequest = new RpcRequestConstructor<Dictionary<string, string>>("Ping", pingBody);
-            _instance.SendAndLog("Ping", pingRequest.ResultRequest);
+            SendAndLog("Ping", pingRequest.ResultRequest);
         }
 
         public void OnErrorHandler(object sender, ErrorEventArgs e)
