@@ -170,10 +170,17 @@ namespace LormeDor.Plugins.Front.JoinLeader
 
                 // Session is released right after the report is read, because the server allows
                 // only a few sessions at a time; the 1 s timeout keeps a slow logout from stalling
-                // the report.
+                // the report, and a failed logout does not discard the report already read.
                 var logoutRequest = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/logout?key={trnTocken}");
                 logoutRequest.Timeout = 1000;
-                logoutRequest.GetResponse().Close();
+                try
+                {
+                    logoutRequest.GetResponse().Close();
+                }
+                catch (WebException ex)
+                {
+                    PluginContext.Log.Error("Logout after the report failed", ex);
+                }
 
 
                 PluginContext.Log.Info("DeserializeObject (Olap)");

@@ -200,10 +200,10 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 if (string.IsNullOrEmpty(orderInfo.OrderDiscounts.ToString()) == false)
                 {
                     var list = new List<Guid>();
-                    //the data returned by API contains a list 
-                    if (orderInfo.OrderDiscounts.ToString().Length < 25)
+                    //the data returned by API contains a list, or one GUID given as its plain text
+                    if (!orderInfo.OrderDiscounts.ToString().TrimStart().StartsWith("["))
                     {
-                        list.Add(JsonConvert.DeserializeObject<Guid>(orderInfo.OrderDiscounts.ToString()));
+                        list.Add(Guid.Parse(orderInfo.OrderDiscounts.ToString().Trim('"')));
                     }
                     else
                     {

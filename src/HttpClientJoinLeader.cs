@@ -126,7 +126,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
             try
             {
                 TryRefreshToken(uri); //security
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 // Login requests are sent without a bearer header.
                 if (method != JoinLeaderConstans.AuthRequest) //security
                 {
@@ -136,7 +136,10 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 PluginContext.Log.Info("==========================================");
                 PluginContext.Log.Info("method = " + typeOfRequest);
                 PluginContext.Log.Info("RequestUri = " + AppSettings.Default.UrlForRequest + uri);
-                if (method.ToLower() != "get")
+                // Login and refresh bodies and replies carry credentials and tokens, so they are
+                // left out of the log.
+                var carriesSecrets = method == JoinLeaderConstans.AuthRequest || uri == "/auth/refresh";
+                if (method.ToLower() != "get" && !carriesSecrets)
                 {
                     PluginContext.Log.Info("body = " + JsonConvert.SerializeObject(data));
                 }
@@ -156,7 +159,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 }
 
                 PluginContext.Log.Info($"Status = {response.StatusCode}");
-                PluginContext.Log.Info("Responce = " + response.Content.ReadAsStringAsync().Result);
+                PluginContext.Log.Info("Responce = " + (carriesSecrets ? "***" : response.Content.ReadAsStringAsync().Result));
                 PluginContext.Log.Info($"==========================================");
                 return response;
             }

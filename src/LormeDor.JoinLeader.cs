@@ -55,18 +55,18 @@ namespace LormeDor.Plugins.Front.JoinLeader
             {
                 _paymentSystem = new PaymentProcessor();
                 _subscriptions.Add(PluginContext.Operations.RegisterPaymentSystem(_paymentSystem));
-                // An empty server address marks the plugin for shutdown, but setup below still
-                // runs after Dispose is called.
+                // An empty server address marks the plugin for shutdown; setup stops there.
                 if (string.IsNullOrEmpty(Props.AppSettings.Default.Url))
                 {
                     PluginContext.Operations.AddErrorMessage(Props.Resources.WrongAdress, "JoinLeader Plugin");
                     _needShutDown = true;
                 }
-                // Dispose releases the subscriptions collected so far; when the websocket is
-                // enabled it also calls Disconnect on a client not yet created here.
+                // Dispose releases the subscriptions collected so far; no websocket client exists
+                // yet to disconnect.
                 if (_needShutDown)
                 {
                     Dispose();
+                    return;
                 }
 
                 var authInJoinLeader = new AuthInJoinLeader();
@@ -318,10 +318,10 @@ namespace LormeDor.Plugins.Front.JoinLeader
         public void Dispose()
         {
             _subscriptions.Dispose();
-            // The client exists only when the websocket is enabled, so disconnecting is skipped
-            // otherwise.
+            // The client exists only when the websocket is enabled and setup reached it, so
+            // disconnecting is skipped otherwise.
             if (Props.AppSettings.Default.EnebleWS){
-                _webSocket.Disconnect();
+                _webSocket?.Disconnect();
             }
             PluginContext.Log.Info("JoinLeader Plugin stopped");
         }

@@ -23,10 +23,10 @@ namespace LormeDor.Plugins.Front.JoinLeader
     {
         static ICredentials _credentials;
         /// <summary>
-        /// Credentials are fetched once, in the static constructor, and every submit made by this
-        /// class reuses them.
+        /// Credentials are fetched once, in the static constructor, with the PIN from the settings,
+        /// and every submit made by this class reuses them.
         /// </summary>
-        static OrderCreater() => _credentials = PluginContext.Operations.AuthenticateByPin("YOUR_PIN");
+        static OrderCreater() => _credentials = PluginContext.Operations.AuthenticateByPin(Properties.AppSettings.Default.Pin);
 
         public static void CreateOrUpdateOrder(IntermediateData orderRequest, IDeliveryOrder order)
         {
@@ -139,8 +139,9 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 dafaultSize = product.Scale.DefaultSize;
             }
 
-            // Добавление элемента в заказ
-            var productItem = session.AddOrderProductItem(
+            // Добавление элемента в заказ: a dish with assigned modifiers goes in only as the
+            // compound item below, so it is not added twice.
+            var productItem = item.AssignedModifier != null ? null : session.AddOrderProductItem(
                       item.DishAmountInt,
                       product,
                       orderStub,
@@ -151,9 +152,8 @@ namespace LormeDor.Plugins.Front.JoinLeader
             // Добавление модификаторов
             if (item.AssignedModifier != null)
             {
-                // When the item has assigned modifiers, a separate compound item for the same
-                // product is created, and the modifiers are hung on that compound item, not on
-                // productItem.
+                // When the item has assigned modifiers, a compound item for the product is
+                // created, and the modifiers are hung on that compound item.
                 var productCompound = session.AddOrderCompoundItem(
                        product,
                        orderStub,

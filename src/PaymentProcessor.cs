@@ -14,6 +14,7 @@ using LormeDor.Plugins.Front.JoinLeader.DTOs;
 using LormeDor.Plugins.Front.JoinLeader.WPFs.FindClient;
 using LormeDor.Plugins.Front.JoinLeader.WPFs.FindClient.DTOs;
 using LormeDor.Plugins.Front.JoinLeader.WPFs.PointsWindow;
+using Newtonsoft.Json;
 
 namespace LormeDor.Plugins.Front.JoinLeader
 {
@@ -63,14 +64,14 @@ namespace LormeDor.Plugins.Front.JoinLeader
                     decimal payedBonusExist = 0;
 
                     // When several parts have stored payments, the last one found supplies the
-                    // client, and only its PayedBonus is counted, not the sum over all parts.
+                    // client, and the PayedBonus of all of them is counted.
                     foreach (var orderInfo in splitOrderFind.SplittedOrdersInfos)
                     {
                         if (JoinLeaderPlugin.PaymentStorage.TryGetById(orderInfo.SplittedOrderId, out paymentPrev))
                         {
                             cl = paymentPrev.ClientInfo;
 
-                            payedBonusExist = paymentPrev.BalanceClient.PayedBonus;
+                            payedBonusExist += paymentPrev.BalanceClient.PayedBonus;
                         }
                     }
 
@@ -82,12 +83,13 @@ namespace LormeDor.Plugins.Front.JoinLeader
 
                         paymentItem.ClientInfo = cl;
 
-                        // Mutates the stored ClientInfo shared with the sibling's payment, so the
-                        // shown balance excludes bonus already spent. For example, 500 minus 200
-                        // already paid shows 300.
-                        paymentItem.ClientInfo.Data.Bonus -= payedBonusExist;
+                        // The shown balance excludes bonus already spent. For example, 500 minus
+                        // 200 already paid shows 300. A copy is reduced, so the stored ClientInfo
+                        // shared with the sibling's payment keeps the full balance.
+                        var shownClientInfo = JsonConvert.DeserializeObject<ClientInfo>(JsonConvert.SerializeObject(cl));
+                        shownClientInfo.Data.Bonus -= payedBonusExist;
 
-                        paymentItem.BalanceClient = ShowBalanceWPF.ShowPopup(input, paymentItem.ClientInfo, payedBonusExist > 0);
+                        paymentItem.BalanceClient = ShowBalanceWPF.ShowPopup(input, shownClientInfo, payedBonusExist > 0);
 
                         if (paymentItem.BalanceClient == null)
                         {
@@ -124,12 +126,15 @@ namespace LormeDor.Plugins.Front.JoinLeader
                     }
                     else
                     {
-                        // Raised inside the try, so the catch below turns this cancellation into
-                        // PaymentActionFailedException.
+                        // Passed on as it is by the first catch below, so the front sees a cancel.
                         throw new PaymentActionCancelledException();
                     }
                 }
               
+            }
+            catch (PaymentActionCancelledException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
@@ -177,7 +182,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
             var edit = operationService.CreateEditSession();
 
             // Authenticates again on every call rather than reusing a cached credential.
-            var credential = PluginContext.Operations.AuthenticateByPin("YOUR_PIN");
+            var credential = PluginContext.Operations.AuthenticateByPin(AppSettings.Default.Pin);
 
             try
             {
@@ -208,9 +213,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
 
                         viewManager.ShowErrorPopup(Resources.ErrorPaymentAdd);
 
-                        // The exception object is created but never thrown, so this path ends
-                        // after showing the popup.
-                        new PaymentTypeConfigurationException(paymentItem.Id, Resources.ErrorPaymentAdd);
+                        throw new PaymentTypeConfigurationException(paymentItem.Id, Resources.ErrorPaymentAdd);
                     }
                 }
                 else
@@ -227,8 +230,9 @@ namespace LormeDor.Plugins.Front.JoinLeader
             }
             catch (Exception ex)
             {
-                // On any failure the item is zeroed before the error is raised. If this submit
-                // throws too, that exception replaces the original one.
+                // On any failure the item is zeroed, in a new edit session, before the error is
+                // raised. If this submit throws too, that exception replaces the original one.
+                edit = operationService.CreateEditSession();
                 edit.ChangePaymentItemSum(
                                                    sum: 0,
                                                    cashlessSum: 0,

@@ -209,6 +209,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 {
                     // Restores the full period in case earlier failed checks had halved it.
                     _checkConnection.Change(_timerCallBackTimeOut, _timerCallBackTimeOut);
+                    _changeConnectStatus = true;
                 }
                 else
                 {
@@ -239,15 +240,17 @@ namespace LormeDor.Plugins.Front.JoinLeader
         }
 
         /// <summary>
-        /// Close current websocket connection and return null object.
-        /// So, cause singleton, plugin can not create new instance of it.
+        /// Stop the timers, close current websocket connection and return null object.
+        /// The singleton is cleared, so the next GetInstance creates and connects a new client.
         /// </summary>
         /// <returns>null</returns>
         public WebSocketClient Disconnect()
         {
+            _checkConnection?.Dispose();
+            _pingConnectionWS?.Dispose();
             _ws.Close();
 
-            // _instance is not cleared, so GetInstance keeps returning this same closed client.
+            _instance = null;
             return null;
         }
     }

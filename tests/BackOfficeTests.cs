@@ -3,6 +3,7 @@ using System.Linq;
 using LormeDor.Plugins.Front.JoinLeader;
 using LormeDor.Plugins.Front.JoinLeader.Properties;
 using Newtonsoft.Json.Linq;
+using StandIns;
 using Xunit;
 
 namespace JoinLeader.Tests
@@ -57,6 +58,15 @@ namespace JoinLeader.Tests
             Assert.Equal(new[] { "Borscht", "Lemonade", "Borscht" }, full.Select(r => (string)r["DishName"]));
             Assert.Equal(60m, (decimal)full[2]["VAT.Sum"]);
             Assert.Equal(0, TestHost.BackOffice.OpenSessions);
+
+            // A logout slower than its one second timeout keeps the report already read. The slow
+            // server has a port of its own, as the request that timed out may hold its connection.
+            using (var slow = new BackOfficeServer(TestHost.FreePort(), (JObject)TestHost.Data["backOffice"]) { LogoutDelayMs = 1500 })
+            {
+                TestHost.WriteTrnData("resto", slow.Url);
+                Assert.Single(ApiServer.GetReport<JObject>("2026-12-01", "2026-12-03", ApiServer.TypeRequest.Preview)["data"]);
+                Assert.True(TestHost.WaitUntil(() => slow.OpenSessions == 0));
+            }
         }
     }
 }

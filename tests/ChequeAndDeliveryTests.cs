@@ -40,6 +40,7 @@ namespace JoinLeader.Tests
                 Assert.Equal(qr, afterFooter.Single(e => e.Name == "qrcode").Value);
                 Assert.Equal("f2", afterFooter.First().Name);
                 Assert.Equal("Powered by JoinLeader.RU", afterFooter.Last().Value);
+                Assert.Equal("\n", afterFooter[afterFooter.Count - 2].Value);
                 var pairs = bill.BeforeFooter.Elements("pair").Select(p => ((string)p.Attribute("left"), (string)p.Attribute("right"))).ToList();
                 Assert.Equal(new[] { (Resources.OrderSum, "600"), (Resources.PayedBonuses, "150"), (Resources.TotalSum, "150") }, pairs);
 
@@ -78,6 +79,12 @@ namespace JoinLeader.Tests
             AppSettings.Default.DefaultPaymentTypeId = front.Bonus().Id;
             using (new JoinLeaderPlugin())
             {
+                // A lookup that fails for want of the loyalty service leaves the handler for later orders.
+                var loyaltyUrl = AppSettings.Default.UrlForRequest;
+                AppSettings.Default.UrlForRequest = "http://127.0.0.1:1";
+                front.ChangeDeliveryOrder(front.NewOrder(2, TestHost.LemonadeId));
+                AppSettings.Default.UrlForRequest = loyaltyUrl;
+
                 var order = front.NewOrder(1, TestHost.BorschtId);
                 order.Phone = "79001234567";
                 front.ChangeDeliveryOrder(order);

@@ -31,7 +31,7 @@ namespace JoinLeader.Tests
         [Fact]
         public void StaffSignInSavesTokensThatLaterRequestsCarryAndRefreshes()
         {
-            TestHost.NewFront();
+            var front = TestHost.NewFront();
 
             Assert.Equal(HttpStatusCode.Unauthorized, HttpClientJoinLeader.SendRequest("POST", "/auth/login/stuff", new { login = "cashier", password = "wrong" }, "Auth").StatusCode);
 
@@ -39,15 +39,17 @@ namespace JoinLeader.Tests
             var saved = JObject.Parse(File.ReadAllText(AuthPath));
             Assert.Equal(7, (int)saved["stuff_id"]);
             Assert.Equal(HttpStatusCode.OK, HttpClientJoinLeader.SendRequest("GET", "/api/v1/clients/single?search_value=100200", null, "Get").StatusCode);
+            Assert.DoesNotContain(front.Log(), l => l.Contains("secret") || l.Contains((string)saved["refresh_token"]));
 
             // Tokens older than an hour are refreshed and saved before the request goes out.
-            TestHost.NewFront();
+            front = TestHost.NewFront();
             File.WriteAllText(AuthPath, saved.ToString());
             File.SetLastWriteTime(AuthPath, DateTime.Now.AddMinutes(-61));
             Assert.Equal(HttpStatusCode.OK, HttpClientJoinLeader.SendRequest("GET", "/api/v1/clients/single?search_value=100200", null, "Get").StatusCode);
             var refreshed = JObject.Parse(File.ReadAllText(AuthPath));
             Assert.NotEqual((string)saved["access_token"], (string)refreshed["access_token"]);
             Assert.True(File.GetLastWriteTime(AuthPath) > DateTime.Now.AddMinutes(-1));
+            Assert.DoesNotContain(front.Log(), l => l.Contains((string)saved["refresh_token"]) || l.Contains((string)refreshed["refresh_token"]));
         }
 
         [Fact]
@@ -117,9 +119,9 @@ namespace JoinLeader.Tests
                 processor.OnPaymentAdded(other, otherItem, front, front, front, front, front);
                 Assert.Equal(0m, other.PaymentList.Single().Sum);
 
-                // No guest found (the cashier cancels the search): the payment fails.
+                // No guest found (the cashier cancels the search): the payment is cancelled.
                 front.DialogAnswers.Enqueue(null);
-                Assert.Throws<PaymentActionFailedException>(() => front.AddPaymentOnPaymentScreen(other.Id, front.Bonus().Id));
+                Assert.Throws<PaymentActionCancelledException>(() => front.AddPaymentOnPaymentScreen(other.Id, front.Bonus().Id));
             }
         }
 

@@ -41,11 +41,16 @@ namespace JoinLeader.Tests
                 Assert.Equal("testConnection", (string)Remote.WaitFor(m => (string)m["method"] == "Ping")["params"]["message"]);
 
                 front.PressPluginMenuButton(Resources.RestartWebSocketClient);
-                Assert.True(TestHost.WaitUntil(() => front.Log().Contains("INFO Connection restored!")));
+                Assert.Equal(2, front.Log().Count(l => l == "INFO Connection successed"));
                 lock (Remote.Received) Remote.Received.Clear();
                 Assert.NotNull(Remote.WaitFor(m => (string)m["method"] == "Ping"));
                 Assert.Equal(1, Remote.Connections);
             }
+
+            // Once the plug-in is stopped, its timers no longer bring the link back.
+            Assert.True(TestHost.WaitUntil(() => Remote.Connections == 0));
+            System.Threading.Thread.Sleep(2500);
+            Assert.Equal(0, Remote.Connections);
         }
 
         [Fact]
@@ -100,11 +105,13 @@ namespace JoinLeader.Tests
             {
                 var order = front.NewOrder(1, TestHost.BorschtId, TestHost.LemonadeId);
                 order.Pay(front.Cash(), 100);
+                order.CompoundItemList.Add(new OrderCompoundItem { Product = front.Products[0], Amount = 1, Price = 600 });
 
                 var byOrder = Result("GetOrders", new { tableOrOrder = order.Id.ToString() })["orders"].Single();
                 Assert.Equal(1000m, (decimal)byOrder["resultSum"]);
                 Assert.Equal("Waiter", (string)byOrder["waiter"]["name"]);
-                Assert.Equal(new[] { "Kitchen", "Bar" }, byOrder["items"].Select(i => (string)i["kitchen"]["name"]));
+                Assert.Equal(new[] { "Kitchen", "Bar", "Kitchen" }, byOrder["items"].Select(i => (string)i["kitchen"]["name"]));
+                Assert.Equal("Borscht", (string)byOrder["items"][2]["primaryComponent"]["product"]["name"]);
                 Assert.Equal(100m, (decimal)byOrder["payments"].Single()["sum"]);
 
                 var second = front.NewOrder(1, TestHost.LemonadeId);
@@ -141,7 +148,19 @@ namespace JoinLeader.Tests
 
                 // A closed order counts as paid; an unknown id does not.
                 Assert.True((bool)Result("PayOrder", new { tableOrOrder = order.Id, payments })["res"]);
-                Assert.False((bool)Result("PayOrder", new { tableOrOrder = Guid.NewGuid(), payments }));
+                Assert.False((bool)Result("PayOrder", new { tableOrOrder = Guid.NewGuid(), payments })["res"]);
+
+                // An order without a table is paid too.
+                var noTable = front.NewOrder(1, TestHost.LemonadeId);
+                noTable.TableList.Clear();
+                Assert.True((bool)Result("PayOrder", new { tableOrOrder = noTable.Id, payments = new[] { new { paymentTypeId = front.Cash().Id, sum = 400m } } })["res"]);
+                Assert.Equal(OrderStatus.Closed, noTable.Status);
+
+                // A table counts as paid only when each of its orders is: 400 pays the second order, not the first.
+                var first = front.NewOrder(2, TestHost.BorschtId);
+                front.NewOrder(2, TestHost.LemonadeId);
+                Assert.False((bool)Result("PayOrder", new { tableOrOrder = front.Sections[0].TableList[1].Id, payments = new[] { new { paymentTypeId = front.Cash().Id, sum = 400m } } })["res"]);
+                Assert.NotEqual(OrderStatus.Closed, first.Status);
             }
         }
 

@@ -35,7 +35,7 @@ namespace JoinLeader.Tests
         public static readonly Guid BorschtId = (Guid)Data["backOffice"]["products"][0]["id"];
         public static readonly Guid LemonadeId = (Guid)Data["backOffice"]["products"][1]["id"];
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -98,8 +98,8 @@ namespace JoinLeader.Tests
         public static PaymentType Card(this InMemoryFront front) => front.PaymentTypes[1];
         public static PaymentType Bonus(this InMemoryFront front) => front.PaymentTypes[2];
 
-        public static void WriteTrnData(string password) =>
-            File.WriteAllText(Path.Combine(DataDirectory, "TRNData.json"), JsonConvert.SerializeObject(new { login = "admin", password, URL = BackOffice.Url }));
+        public static void WriteTrnData(string password, string url = null) =>
+            File.WriteAllText(Path.Combine(DataDirectory, "TRNData.json"), JsonConvert.SerializeObject(new { login = "admin", password, URL = url ?? BackOffice.Url }));
 
         /// <summary>The staff sign-in as the login window makes it: the reply's data goes to authData.json.</summary>
         public static void SignIn()

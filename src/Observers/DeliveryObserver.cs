@@ -169,30 +169,39 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
 
         private void DeliveryOrderCreated(EntityChangedEventArgs<IDeliveryOrder> obj)
         {
-            var deliveryOrder = obj.Entity;
+            try
+            {
+                var deliveryOrder = obj.Entity;
 
-            // The plus sign of the phone number is sent URL-encoded as %2b, because a bare + in a
-            // query string reads as a space.
-            var response = HttpClientJoinLeader.SendRequest("GET", $"/api/v1/clients/single?search_value=%2b{deliveryOrder.Phone}", null, "Get");
+                // The plus sign of the phone number is sent URL-encoded as %2b, because a bare + in a
+                // query string reads as a space.
+                using var response = HttpClientJoinLeader.SendRequest("GET", $"/api/v1/clients/single?search_value=%2b{deliveryOrder.Phone}", null, "Get");
 
-            // The new-status notification can arrive more than once for the same order; the
-            // dictionary check keeps one entry per order, and Add would throw on a duplicate key.
-            if (_bonusDelivery.ContainsKey(deliveryOrder.Id)) return; // в первый раз находил список 2 раза
+                // The new-status notification can arrive more than once for the same order; the
+                // dictionary check keeps one entry per order, and Add would throw on a duplicate key.
+                if (_bonusDelivery.ContainsKey(deliveryOrder.Id)) return; // в первый раз находил список 2 раза
             
-            if (response.IsSuccessStatusCode)
-            {
-                // Reading .Result blocks the notification thread until the response body is read.
-                var clientInfo = JsonConvert.DeserializeObject<ClientInfo>(response.Content.ReadAsStringAsync().Result);
+                if (response.IsSuccessStatusCode)
+                {
+                    // Reading .Result blocks the notification thread until the response body is read.
+                    var clientInfo = JsonConvert.DeserializeObject<ClientInfo>(response.Content.ReadAsStringAsync().Result);
 
-                _bonusDelivery.Add(deliveryOrder.Id, clientInfo);
+                    _bonusDelivery.Add(deliveryOrder.Id, clientInfo);
                 
-                PluginContext.Operations.AddNotificationMessage(Resources.ClientFinded, "JoinLeader");
-                PluginContext.Log.Info("Клиент с номером телефона +" + deliveryOrder.Phone + " был успешно найден");
+                    PluginContext.Operations.AddNotificationMessage(Resources.ClientFinded, "JoinLeader");
+                    PluginContext.Log.Info("Клиент с номером телефона +" + deliveryOrder.Phone + " был успешно найден");
+                }
+                else
+                {
+                    PluginContext.Operations.AddWarningMessage(Resources.ClientNotFound, "JoinLeader");
+                    PluginContext.Log.Info(response.Content.ReadAsStringAsync().Result);
+                }
             }
-            else
+            catch (Exception exception)
             {
-                PluginContext.Operations.AddWarningMessage(Resources.ClientNotFound, "JoinLeader");
-                PluginContext.Log.Info(response.Content.ReadAsStringAsync().Result);
+                // A failed lookup or an unreadable reply is logged, so the subscription stays for
+                // later orders.
+                PluginContext.Log.Error("DeliveryObserver DeliveryOrderCreated ex", exception);
             }
         }
     

@@ -115,9 +115,9 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
             var pluginPaymentType = PluginContext.Operations.GetPaymentTypes()
                 .FirstOrDefault(p => PluginContext.Operations.GetPaymentSystemKey(p) == "JoinLeader");
 
-            // Bills for orders with no bonus payment get an empty block rather than a zero
-            // summary.
-            if (!order.Payments.Any(p => p.Type.Id == pluginPaymentType.Id))
+            // Bills for orders with no bonus payment, or with no payment type of the plugin, get
+            // an empty block rather than a zero summary.
+            if (!order.Payments.Any(p => p.Type.Id == pluginPaymentType?.Id))
             {
                 return result;
             }
@@ -206,7 +206,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
             {
                 using (var fileforreader = new StreamWriter(pathtofile, false))
                 {
-                    fileforreader.WriteLine(@"{""ChequeLinesBefore"":[{""Text"":""Оплатить счёт"",""FontSize"":2}, {""Text"":""Получить Кэшбэк"",""FontSize"":1}, {""Text"":""Оставить чаевые"",""FontSize"":1}, {""Text"":""Чтобы начислить или списать баллы, "",""FontSize"":0}, {""Text"":""оплатить счёт в один клик и оставить"",""FontSize"":0}, {""Text"":""чаевые - наведите камеру на QR код"",""FontSize"":0},{""Text"":""&#xA;"",""FontSize"":0}, {""Text"":""Scan QR code to pay or leave a tip"",""FontSize"":0},  {""Text"":""&#xA;"",""FontSize"":0}],""ChequeLineAfter"":[{""Text"":""&#xA;"",""FontSize"":0} , {""Text"":""Powered by JoinLeader.RU"",""FontSize"":1}]}");
+                    fileforreader.WriteLine(@"{""ChequeLinesBefore"":[{""Text"":""Оплатить счёт"",""FontSize"":2}, {""Text"":""Получить Кэшбэк"",""FontSize"":1}, {""Text"":""Оставить чаевые"",""FontSize"":1}, {""Text"":""Чтобы начислить или списать баллы, "",""FontSize"":0}, {""Text"":""оплатить счёт в один клик и оставить"",""FontSize"":0}, {""Text"":""чаевые - наведите камеру на QR код"",""FontSize"":0},{""Text"":""\n"",""FontSize"":0}, {""Text"":""Scan QR code to pay or leave a tip"",""FontSize"":0},  {""Text"":""\n"",""FontSize"":0}],""ChequeLineAfter"":[{""Text"":""\n"",""FontSize"":0} , {""Text"":""Powered by JoinLeader.RU"",""FontSize"":1}]}");
                 }
             }
             else // если есть файл

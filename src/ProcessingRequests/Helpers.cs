@@ -174,16 +174,15 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests
                 }
 
                 PluginContext.Operations.PayOrder(credentials, currentOrder);
-                PluginContext.Operations.AddNotificationMessage($"{Properties.Resources.Table} №{order.Tables[0].Number} {Properties.Resources.TablePayed}.", "JoinLeader");
+                PluginContext.Operations.AddNotificationMessage($"{Properties.Resources.Table} №{order.Tables.FirstOrDefault()?.Number} {Properties.Resources.TablePayed}.", "JoinLeader");
 
                 PluginContext.Log.Info("Дистанционная оплата проведенна успешно. ");
                 return true;
             }
             catch (Exception ex)
             {
-                // Tables[0] assumes the order has at least one table; if this lookup throws, the
-                // exception leaves the method.
-                PluginContext.Operations.AddWarningMessage($"Стол №{PluginContext.Operations.TryGetOrderById(reserveId).Tables[0].Number} {Properties.Resources.TableNorPayed}", "JoinLeader");
+                // An order that is not found or has no table leaves the number blank.
+                PluginContext.Operations.AddWarningMessage($"Стол №{PluginContext.Operations.TryGetOrderById(reserveId)?.Tables.FirstOrDefault()?.Number} {Properties.Resources.TableNorPayed}", "JoinLeader");
                 PluginContext.Log.Error($"Error in AddPayOrder method {ex}");
                 return false;
             }

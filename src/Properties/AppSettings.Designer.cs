@@ -189,5 +189,17 @@ namespace LormeDor.Plugins.Front.JoinLeader.Properties {
                 this["DefaultPaymentTypeId"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("YOUR_PIN")]
+        public string Pin {
+            get {
+                return ((string)(this["Pin"]));
+            }
+            set {
+                this["Pin"] = value;
+            }
+        }
     }
 }

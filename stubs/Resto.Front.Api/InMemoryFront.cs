@@ -311,6 +311,8 @@ namespace Resto.Front.Api.InMemory
         public string Phone { get; set; }
         public DeliveryStatus DeliveryStatus { get; set; }
         public List<OrderProductItem> ItemList { get; } = new List<OrderProductItem>();
+        /// <summary>Compound items: listed after the product items, left out of the sums.</summary>
+        public List<OrderCompoundItem> CompoundItemList { get; } = new List<OrderCompoundItem>();
         public List<PaymentItem> PaymentList { get; } = new List<PaymentItem>();
         public List<DiscountItem> DiscountList { get; } = new List<DiscountItem>();
         public List<Table> TableList { get; } = new List<Table>();
@@ -319,7 +321,7 @@ namespace Resto.Front.Api.InMemory
         public decimal ResultSum => FullSum + DiscountList.Sum(d => d.DiscountSum);
         // Each read gives a copy, as the real front gives snapshots, so callers may edit while they enumerate.
         public IReadOnlyList<ITable> Tables => TableList.ToList();
-        public IReadOnlyList<IOrderRootItem> Items => ItemList.ToList();
+        public IReadOnlyList<IOrderRootItem> Items => ItemList.Cast<IOrderRootItem>().Concat(CompoundItemList).ToList();
         public IReadOnlyList<IPaymentItem> Payments => PaymentList.ToList();
         public IReadOnlyList<IDiscountItem> Discounts => DiscountList.ToList();
         public IReadOnlyList<IDiscountItem> AppliedDiscounts => DiscountList.ToList();
@@ -334,6 +336,19 @@ namespace Resto.Front.Api.InMemory
         public decimal Price { get; set; }
         public decimal ResultSum => Price * Amount;
         public IReadOnlyList<IOrderModifierItem> AssignedModifiers { get; set; } = new IOrderModifierItem[0];
+    }
+
+    public class OrderCompoundItem : IOrderCompoundItem, IOrderCompoundItemComponent
+    {
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public bool Deleted { get; set; }
+        public decimal Amount { get; set; }
+        public IProduct Product { get; set; }
+        public decimal Price { get; set; }
+        public decimal ResultSum => Price * Amount;
+        /// <summary>The item is its own primary component.</summary>
+        public IOrderCompoundItemComponent PrimaryComponent => this;
+        public IReadOnlyList<IOrderModifierItem> CommonModifiers { get; set; } = new IOrderModifierItem[0];
     }
 
     public class PaymentItem : IPaymentItem

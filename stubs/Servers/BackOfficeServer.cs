@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 
 namespace StandIns
@@ -21,6 +22,9 @@ namespace StandIns
             _data = data;
         }
 
+        /// <summary>How long a logout takes to answer, in milliseconds.</summary>
+        public int LogoutDelayMs { get; set; }
+
         /// <summary>Keys handed out and not yet logged out.</summary>
         public int OpenSessions { get { lock (_keys) return _keys.Count; } }
 
@@ -29,6 +33,7 @@ namespace StandIns
             var query = url.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(p => p.Split(new[] { '=' }, 2)).GroupBy(p => p[0]).ToDictionary(g => g.Key, g => Uri.UnescapeDataString(g.First().ElementAtOrDefault(1) ?? ""));
             var path = url.AbsolutePath;
+            if (path == "/resto/api/logout") Thread.Sleep(LogoutDelayMs);
             lock (_keys)
             {
                 if (path == "/resto/api/auth")

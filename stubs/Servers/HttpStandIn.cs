@@ -42,8 +42,13 @@ namespace StandIns
                 context.Response.StatusCode = reply.status;
                 context.Response.ContentType = "application/json; charset=utf-8";
                 context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                // A client that gave up waiting has closed its end; the next request is served all the same.
+                try
+                {
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+                catch (Exception) { context.Response.Abort(); }
             }
         }
 

@@ -539,7 +539,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
 
                     primaryComponent = new PrimaryComponent(
                         primaryComponentId,
-                        productAsItem,
+                        new ProductAsItem(compoundOrderItem?.PrimaryComponent?.Product?.Id ?? Guid.Empty, compoundOrderItem?.PrimaryComponent?.Product?.Name),
                         compoundOrderItem?.PrimaryComponent?.ResultSum ?? decimal.Zero,
                         compoundOrderItem?.PrimaryComponent?.Price ?? decimal.Zero);
 
@@ -644,6 +644,8 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
 
                     List<IOrder> orders = PluginContext.Operations.GetOrders(false, false)
                         .Where(o => o.Status < OrderStatus.Closed && !o.IsBanquetOrder).ToList();
+                    // Every open order on the table must be paid for the table to count as paid.
+                    var paid = new List<bool>();
 
                     foreach (var order in orders)
                     {
@@ -653,17 +655,18 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                                 .CheckSplitRequiredResult == CheckSplitRequiredResult.NeedToSplitBetweenCashRegisters)
                             {
                                 PluginContext.Log.Info($"Trying to split");
-                                isOk = SplitAndPayOrder(
+                                paid.Add(SplitAndPayOrder(
                                     order, payments, surcharges,
-                                    credentials);
+                                    credentials));
                             }
                             else
                             {
                                 PluginContext.Log.Info($"Trying without split");
-                                isOk = Helpers.PayOrder(order.Id, credentials, payments, surcharges);
+                                paid.Add(Helpers.PayOrder(order.Id, credentials, payments, surcharges));
                             }
                         }
                     }
+                    isOk = paid.Count > 0 && paid.All(p => p);
 
                     if (isOk)
                     {
@@ -671,7 +674,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                     }
                     else
                     {
-                        return false;
+                        return new {res = false};
                     }
 
                     #endregion
@@ -680,12 +683,12 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
             catch (JsonRpcException ex)
             {
                 PluginContext.Log.Error($"Error in PayOrder method {ex}");
-                return ex;
+                throw;
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error($"Error in PayOrder method {ex}");
-                return new JsonRpcException(-27000, $"Error in PayOrder method {ex}", null);
+                throw new JsonRpcException(-27000, $"Error in PayOrder method {ex}", null);
             }
         }
 
@@ -711,11 +714,12 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
         {
             List<bool> output = new List<bool>();
 
-            Dictionary<Guid, decimal> addSummsForPayments = new Dictionary<Guid, decimal>();
+            // Keyed by the payment item itself, so two payments of the same type keep their own shares.
+            Dictionary<PaymentItem, decimal> addSummsForPayments = new Dictionary<PaymentItem, decimal>();
             var tipSumm = surcharges != null ? surcharges.Sum(x => x.Sum) : decimal.Zero;
             foreach (var splitedOrder in payments)
             {
-                addSummsForPayments.Add(splitedOrder.Guid,
+                addSummsForPayments.Add(splitedOrder,
                     splitedOrder.Sum / (originalOrder.ResultSum + tipSumm));
                 PluginContext.Log.Info(
                     $"Type: {splitedOrder.Kind}, percent: {splitedOrder.Sum / (originalOrder.ResultSum + tipSumm)}");
@@ -766,13 +770,13 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                         if (AppSettings.Default.IsUsedRounding)
                         {
                             resSplitedOrderSum = Math.Round(
-                                addSummsForPayments[splitedOrder.Guid] *
+                                addSummsForPayments[splitedOrder] *
                                 (order.ResultSum + surchargesNew.Sum(x => x.Sum)), 0, MidpointRounding.AwayFromZero);
                         }
                         else
                         {
                             resSplitedOrderSum = Math.Round(
-                                addSummsForPayments[splitedOrder.Guid] *
+                                addSummsForPayments[splitedOrder] *
                                 (order.ResultSum + surchargesNew.Sum(x => x.Sum)), 2, MidpointRounding.AwayFromZero);
                         }
 
@@ -791,12 +795,12 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                     {
                         if (AppSettings.Default.IsUsedRounding)
                         {
-                            resSplitedOrderSum = Math.Round(addSummsForPayments[splitedOrder.Guid] * order.ResultSum,
+                            resSplitedOrderSum = Math.Round(addSummsForPayments[splitedOrder] * order.ResultSum,
                                 0, MidpointRounding.AwayFromZero);
                         }
                         else
                         {
-                            resSplitedOrderSum = Math.Round(addSummsForPayments[splitedOrder.Guid] * order.ResultSum,
+                            resSplitedOrderSum = Math.Round(addSummsForPayments[splitedOrder] * order.ResultSum,
                                 2, MidpointRounding.AwayFromZero);
                         }
 

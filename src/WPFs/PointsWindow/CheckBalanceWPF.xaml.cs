@@ -87,9 +87,9 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.PointsWindow
             }
             catch (Exception ex)
             {
-                // vm is assigned only after GetOrderById succeeds. If that call throws, vm.Item2
-                // is still the default here.
-                vm.Item2.ShowOkPopup("JoinLeader", Properties.Resources.PluginError);
+                // vm is assigned only after GetOrderById succeeds, so the view manager is taken
+                // from the argument.
+                obj.Item2.ShowOkPopup("JoinLeader", Properties.Resources.PluginError);
                 Resto.Front.Api.PluginContext.Log.Error("CheckBalance er", ex);
                 Close();
             }

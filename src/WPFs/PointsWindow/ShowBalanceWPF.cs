@@ -15,12 +15,12 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.PointsWindow
         public static BalanceClientDTO BalanceClient;
 
         /// <summary>
-        /// Reads the static BalanceClient after the dialog closes. Every button in the window
-        /// writes it (null on close), but an error path or an early close can leave a value from an
-        /// earlier call.
+        /// Reads the static BalanceClient after the dialog closes. It is cleared first, so an error
+        /// path or an early close that does not write it gives null, not an earlier call's value.
         /// </summary>
         public static BalanceClientDTO ShowPopup((Resto.Front.Api.Data.Orders.IOrder, IViewManager) obj, ClientInfo clientInfo, bool? bonusesArePresent = null)
         {
+            BalanceClient = null;
             //Диспетчер UI из основного потока выполняет callback, используя способ переключения контекста калбэка
             UiDispatcher.DispatcherCallback(delegate
             {
