@@ -83,8 +83,7 @@ namespace AustinHarris.JsonRpc
 
             try
             {
-                var result = handler.Method.Invoke(handler.Target, arguments);
-                return result is JsonRpcException error ? Reply(id, null, error) : Reply(id, result, null);
+                return Reply(id, handler.Method.Invoke(handler.Target, arguments), null);
             }
             catch (TargetInvocationException ex) when (ex.InnerException is JsonRpcException error)
             {
