@@ -126,7 +126,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
             SplittedOrder currentSplittedOrder = SplittedOrders?.Items?.FirstOrDefault(s => s.SplittedOrdersInfos != null && s.SplittedOrdersInfos.Count > 0 && s.SplittedOrdersInfos.Any(o => o.SplittedOrderId == obj.order.Id));
             // Only payment types bound to this plugin's payment system key are removed; other
             // payments on the order stay as they are.
-            var pluginPaymentTypes = PluginContext.Operations.GetPaymentTypes().Where(p => PluginContext.Operations.GetPaymentSystemKey(p) == "JoinLeader").Select(x => x.Id).ToList();
+            var pluginPaymentTypes = PluginContext.Operations.GetPaymentTypes().Where(p => PluginContext.Operations.GetPaymentSystemKey(p) == PaymentProcessor.SystemKey).Select(x => x.Id).ToList();
             if (currentSplittedOrder == null)
             {
                 var currentOrder = obj.operationService.GetOrderById(obj.order.Id);
@@ -193,7 +193,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                     return;
                 }
 
-                var pluginPaymentTypes = PluginContext.Operations.GetPaymentTypes().Where(p => PluginContext.Operations.GetPaymentSystemKey(p) == "JoinLeader").ToList();
+                var pluginPaymentTypes = PluginContext.Operations.GetPaymentTypes().Where(p => PluginContext.Operations.GetPaymentSystemKey(p) == PaymentProcessor.SystemKey).ToList();
                 if (PaymentStorage.Contains(order.Id))
                 {
                     // Relinking an order that already has a guest first drops the earlier bonus

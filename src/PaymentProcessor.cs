@@ -29,9 +29,9 @@ namespace LormeDor.Plugins.Front.JoinLeader
         #region Implementation of IPaymentProcessor
 
         /// <summary>
-        /// Must stay equal to SystemKey, which is the key the payment type is registered under.
+        /// The key the plugin's payment type is registered under.
         /// </summary>
-        public string PaymentSystemKey { get; } = "JoinLeader";
+        public string PaymentSystemKey { get; } = SystemKey;
 
         public string PaymentSystemName { get; } = "JoinLeader API";
 

@@ -39,10 +39,10 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                     order = JoinLeaderPlugin.SplittedOrders.Items.FirstOrDefault(s => s.SplittedOrdersInfos != null && s.SplittedOrdersInfos.Count > 0 && s.SplittedOrdersInfos.Any(o => o.SplittedOrderId == obj.order.Id));
                 }
 
-                // Payment types count as bonus payments only when their payment system key is
-                // "JoinLeader"; both paths compare payments against this list.
+                // Payment types count as bonus payments only when their payment system key is the
+                // plugin's; both paths compare payments against this list.
                 List<Guid> pluginPaymentTypes = PluginContext.Operations.GetPaymentTypes().Where(p => PluginContext.Operations.GetPaymentSystemKey(p) ==
-                "JoinLeader").Select(x => x.Id).ToList();
+                PaymentProcessor.SystemKey).Select(x => x.Id).ToList();
 
                 if (order != null)
                 {

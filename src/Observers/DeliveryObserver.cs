@@ -100,7 +100,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                         balanceClient.PayedBonus = paymentItem.Sum;
                         PluginContext.Log.Info("Списание");
 
-                        HttpClientJoinLeader.SendRequest("POST", "/api/v1/transactions/", balanceClient, "Post");
+                        HttpClientJoinLeader.SendRequest("POST", "/api/v1/transactions/", balanceClient, JoinLeaderConstans.PostRequest);
                     }
                     else
                     {
@@ -111,7 +111,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
 
                         PluginContext.Log.Info("Накопление");
 
-                        HttpClientJoinLeader.SendRequest("POST", "/api/v1/transactions/", balanceClient, "Post");
+                        HttpClientJoinLeader.SendRequest("POST", "/api/v1/transactions/", balanceClient, JoinLeaderConstans.PostRequest);
                     }
 
                     _bonusDelivery.Remove(obj.Order.Id);
@@ -175,7 +175,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
 
                 // The plus sign of the phone number is sent URL-encoded as %2b, because a bare + in a
                 // query string reads as a space.
-                using var response = HttpClientJoinLeader.SendRequest("GET", $"/api/v1/clients/single?search_value=%2b{deliveryOrder.Phone}", null, "Get");
+                using var response = HttpClientJoinLeader.SendRequest("GET", $"/api/v1/clients/single?search_value=%2b{deliveryOrder.Phone}", null, JoinLeaderConstans.GetRequest);
 
                 // The new-status notification can arrive more than once for the same order; the
                 // dictionary check keeps one entry per order, and Add would throw on a duplicate key.
@@ -214,7 +214,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
 
             var request = new DeliveryPayRequest(AppSettings.Default.Key, deliveryOrder.Id, deliveryOrder.Phone, status, deliveryOrder.OrderType.Name);
 
-            HttpClientJoinLeader.SendRequest("POST", "/api/v1/JoinLeader/deliveryPay", request, "Post");
+            HttpClientJoinLeader.SendRequest("POST", "/api/v1/JoinLeader/deliveryPay", request, JoinLeaderConstans.PostRequest);
         }
 
         public void Dispose()

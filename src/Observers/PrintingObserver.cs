@@ -113,7 +113,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
             // The plugin's payment type is found by its payment system key, not by the configured
             // id used in the delivery observer.
             var pluginPaymentType = PluginContext.Operations.GetPaymentTypes()
-                .FirstOrDefault(p => PluginContext.Operations.GetPaymentSystemKey(p) == "JoinLeader");
+                .FirstOrDefault(p => PluginContext.Operations.GetPaymentSystemKey(p) == PaymentProcessor.SystemKey);
 
             // Bills for orders with no bonus payment, or with no payment type of the plugin, get
             // an empty block rather than a zero summary.

@@ -96,7 +96,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.FindClient
             // the number with exactly one leading plus. Example: "+79001234567" is sent as
             // "%2b79001234567".
             string phoneClear = phone.Replace("+", string.Empty);
-            HttpResponseMessage httpResponseMessage = HttpClientJoinLeader.SendRequest("GET", "/api/v1/clients/single?search_value=%2b" + phoneClear, null, "Get");
+            HttpResponseMessage httpResponseMessage = HttpClientJoinLeader.SendRequest("GET", "/api/v1/clients/single?search_value=%2b" + phoneClear, null, JoinLeaderConstans.GetRequest);
 
             if (httpResponseMessage.IsSuccessStatusCode)
             {
@@ -122,7 +122,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.FindClient
         {
             ClientInfo clientInfo = null;
             // The card value is appended without URL encoding.
-            HttpResponseMessage httpResponseMessage = HttpClientJoinLeader.SendRequest("GET", "/api/v1/clients/single?search_value=" + card, null, "Get");
+            HttpResponseMessage httpResponseMessage = HttpClientJoinLeader.SendRequest("GET", "/api/v1/clients/single?search_value=" + card, null, JoinLeaderConstans.GetRequest);
 
             if (httpResponseMessage.IsSuccessStatusCode)
             {
@@ -152,7 +152,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.FindClient
                 Key = barcode
             };
             // The QR code goes in the POST body as Key, not in the query.
-            HttpResponseMessage httpResponseMessage = HttpClientJoinLeader.SendRequest("POST", "/api/v1/transactions/processScan", key, "Post");
+            HttpResponseMessage httpResponseMessage = HttpClientJoinLeader.SendRequest("POST", "/api/v1/transactions/processScan", key, JoinLeaderConstans.PostRequest);
 
             if (httpResponseMessage.IsSuccessStatusCode)
             {

@@ -68,7 +68,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.InputLogPas
                 };
 
                 // Sends the staff login and password. Only the Data part of the response is kept.
-                var authResponse = HttpClientJoinLeader.SendRequest("POST", "/auth/login/stuff", userData, "Auth");
+                var authResponse = HttpClientJoinLeader.SendRequest("POST", "/auth/login/stuff", userData, JoinLeaderConstans.AuthRequest);
                 //Если запрос выполнен успешно то записываем данные в файл по пути folder в JSON (перезаписывает файл)
                 if (authResponse.IsSuccessStatusCode)
                 {
