@@ -39,7 +39,6 @@ namespace LormeDor.Plugins.Front.JoinLeader
         public static SerializableCache<Guid, SplittedOrder> SplittedOrders { get; set; }
         public static SerializableCache<Guid, ClientOrderPaymentItem> PaymentStorage { get; set; }
         private static WebSocketClient _webSocket;
-        private static WebSocketClient _webSocketDisconnect;
         private bool _needShutDown;
         private String _pluginDataStorageDirectoryPath = PluginContext.Integration.GetDataStorageDirectoryPath();
         private readonly CompositeDisposable _subscriptions;
@@ -286,7 +285,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
         {
             // The current client is disconnected before a new one is fetched, so the old
             // connection is closed first.
-            _webSocketDisconnect = WebSocketClient.GetInstance().Disconnect();
+            WebSocketClient.GetInstance().Disconnect();
             _webSocket = WebSocketClient.GetInstance();
             PluginContext.Log.Info("Переподключение к вебсокету...");
         }

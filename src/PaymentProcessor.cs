@@ -79,8 +79,6 @@ namespace LormeDor.Plugins.Front.JoinLeader
                     {
                         paymentItem = new ();
 
-                        paymentItem.BalanceClient = new ();
-
                         paymentItem.ClientInfo = cl;
 
                         // The shown balance excludes bonus already spent. For example, 500 minus

@@ -9,11 +9,6 @@ namespace LormeDor.Plugins.Front.JoinLeader
     /// </summary>
     internal class RpcRequestConstructor<T>
     {
-        /// <summary>
-        /// This property is never assigned. The constructor parameter with the same name shadows
-        /// it.
-        /// </summary>
-        private string _method { get; set; }
         public string ResultRequest { get; set; }
         
         public RpcRequestConstructor(string _method, T _params)

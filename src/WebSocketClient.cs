@@ -71,16 +71,13 @@ namespace LormeDor.Plugins.Front.JoinLeader
         {
             try
             {
-                var obj = new object();
-                
                 _ws.Connect();
                 _ws.OnMessage += OnMessageHandler;
 
                 _ws.OnError += OnErrorHandler;
 
-                TimerCallback tm = new TimerCallback(ConnectionCheck);
                 // The first check runs 5 seconds after start, then once per configured period.
-                _checkConnection = new Timer(tm, null, 5000, _timerCallBackTimeOut);
+                _checkConnection = new Timer(ConnectionCheck, null, 5000, _timerCallBackTimeOut);
                 _pingConnectionWS = new Timer(BackgroundPingConnection, null, _timerCallBackTimeOut, _timerCallBackTimeOut);
 
                 //Just debug info

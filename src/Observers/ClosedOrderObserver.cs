@@ -110,7 +110,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                     // A paid bonus of exactly 0.01 is zeroed here, and the send below needs more
                     // than 0.01, so such a payment posts nothing but its storage entry is still
                     // deleted.
-                    if (payment.BalanceClient.PayedBonus == (decimal)0.01)
+                    if (payment.BalanceClient.PayedBonus == 0.01m)
                     {
                         payment.BalanceClient.PayedBonus = 0;
                     }
@@ -122,7 +122,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                     // For example, ResultSum 1000 with 300 paid in bonus sends SumCheck 700 and
                     // SumOrder as the full sum before discounts.
                     payment.BalanceClient.SumCheck = currentOrder.ResultSum - payment.BalanceClient.PayedBonus;
-                    if (payment.BalanceClient.PayedBonus > (decimal)0.01)
+                    if (payment.BalanceClient.PayedBonus > 0.01m)
                     {
                         PluginContext.Log.Info($"[BeforeDoCheque] Списание");
                         HttpClientJoinLeader.SendRequest("POST", "/api/v1/transactions/", payment.BalanceClient);
@@ -235,7 +235,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
             //Списание 
             if (resultPayment.BalanceClient.PayedBonus != 0)
             {
-                if (resultPayment.BalanceClient.PayedBonus == (decimal)0.01)
+                if (resultPayment.BalanceClient.PayedBonus == 0.01m)
                 {
                     resultPayment.BalanceClient.PayedBonus = 0;
                 }
@@ -245,7 +245,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                 resultPayment.BalanceClient.SumCheck = splitOrders.Sum(x => x.ResultSum) - resultPayment.BalanceClient.PayedBonus;
                 PluginContext.Log.Info($"[BeforeDoCheque] PayedBonus: {resultPayment.BalanceClient.PayedBonus}, SumCheck: {resultPayment.BalanceClient.SumCheck}");
 
-                if (resultPayment.BalanceClient.PayedBonus > (decimal)0.01)
+                if (resultPayment.BalanceClient.PayedBonus > 0.01m)
                 {
                     PluginContext.Log.Info($"[BeforeDoCheque] Списание");
                     HttpClientJoinLeader.SendRequest("POST", "/api/v1/transactions/", resultPayment.BalanceClient);

@@ -132,12 +132,10 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                 if (_bonusDelivery.TryGetValue(obj.orderStub.Id, out var clientInfo) &&
                     !obj.orderStub.Payments.Any(item => item.Type.Id == _joinLeaderbonuses.Id))
                 {                    
-                    var order = (IOrder)obj.orderStub;
-                    decimal hundred = 100;
                     // Bonus cap is MaxPercent of the order sum, limited by the guest's balance.
                     // Example: ResultSum 2000 at 15 percent gives 300; a balance of 120 lowers the
                     // payment to 120.
-                    var result = order.ResultSum * (clientInfo.Data.MaxPercent / hundred);
+                    var result = obj.orderStub.ResultSum * (clientInfo.Data.MaxPercent / 100m);
                     decimal payment;
 
                     if (result > clientInfo.Data.Bonus)

@@ -50,8 +50,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                 // The QR text is QrUrl, branch id and the order guid joined by slashes.
                 var qr = string.Format("{0}/{1}/{2}", AppSettings.Default.QrUrl, AppSettings.Default.CompanyBranchId, guid);
                 XElement xml = new XElement("doc");
-                XElement[] Qr = MakeQr(qr);
-                xml.Add(Qr);
+                xml.Add(MakeQr(qr));
                 cheque.AfterCheque = xml;
                 return cheque;
             }
@@ -145,19 +144,19 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                 if (ChequeLine.FontSize == 0)
                 {
                     var Element_f0 = new XElement("f0");
-                    Element_f0.Add(new XElement("center", ChequeLine.Text.ToString()));
+                    Element_f0.Add(new XElement("center", ChequeLine.Text));
                     Elements.Add(Element_f0);
                 }
                 else if (ChequeLine.FontSize == 1)
                 {
                     var Element_f1 = new XElement("f1");
-                    Element_f1.Add(new XElement("center", ChequeLine.Text.ToString()));
+                    Element_f1.Add(new XElement("center", ChequeLine.Text));
                     Elements.Add(Element_f1);
                 }
                 else if (ChequeLine.FontSize == 2)
                 {
                     var Element_f2 = new XElement("f2");
-                    Element_f2.Add(new XElement("center", ChequeLine.Text.ToString()));
+                    Element_f2.Add(new XElement("center", ChequeLine.Text));
                     Elements.Add(Element_f2);
                 }
                 else
@@ -213,11 +212,11 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
             {
                 try
                 {
-                    using (StreamReader sr = new StreamReader(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "ChequeContent.json")))
+                    using (StreamReader sr = new StreamReader(pathtofile))
                     {
                         // An existing file is parsed only to check it; the result is discarded and
                         // a bad file just raises an error message at startup.
-                        var o = JsonConvert.DeserializeObject<ChequeDTO>(sr.ReadToEnd()); //десериализуем его
+                        JsonConvert.DeserializeObject<ChequeDTO>(sr.ReadToEnd()); //десериализуем его
                     }
                 }
                 catch

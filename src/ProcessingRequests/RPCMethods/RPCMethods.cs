@@ -140,7 +140,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                         type = product.Type.ToString(),
                         measuringUnitName = product.MeasuringUnitName,
                         price = product.Price.ToString(),
-                        category = product.Category.Name.ToString(),
+                        category = product.Category.Name,
                         foodValueCaloricity = product.FoodValueCaloricity,
                         foodValueCarbohydrate = product.FoodValueCarbohydrate,
                         foodValueProtein = product.FoodValueProtein,
@@ -246,9 +246,8 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                 XElement docElement = new XElement("doc");
                 XElement[] codeInfo = PrintingObserver.MakeQr(url);
                 BillCheque chequeDocument = new BillCheque();
-                XElement afterFooter = docElement;
-                afterFooter.Add(codeInfo);
-                chequeDocument.AfterFooter = afterFooter;
+                docElement.Add(codeInfo);
+                chequeDocument.AfterFooter = docElement;
 
                 return chequeDocument;
             }

@@ -25,10 +25,9 @@ internal class SetUsers
                     name = user.Name
                 });
             }
-            var UsersArray = users.ToArray();
-            var Payments = new RpcRequestConstructor<Users[]>("GetUsers", UsersArray);
+            var usersRequest = new RpcRequestConstructor<Users[]>("GetUsers", users.ToArray());
             // ResultRequest may be null, so an empty string is logged in that case.
-            PluginContext.Log.Info(Payments.ResultRequest ?? "");
+            PluginContext.Log.Info(usersRequest.ResultRequest ?? "");
 
         }
         catch (JsonRpcException ex)

@@ -31,7 +31,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.InputLogPas
         {
             try
             {
-                var TRNData = new WPFs.RefreshTRNData.DTOs.OLAPDataDTO
+                var trnData = new WPFs.RefreshTRNData.DTOs.OLAPDataDTO
                 {
                     login = login.Text,
                     password = password.Text,
@@ -39,13 +39,12 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.InputLogPas
                 };
                 // Login, password and URL are serialized as one JSON object and written to
                 // TRNData.json, replacing any previous content.
-                var TRNDataString = JsonConvert.SerializeObject(TRNData);
                 //Записываем строку с данными в файл folder/TRNData.json
                 
                 string filePath = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "TRNData.json");
                 using (StreamWriter writer = new StreamWriter(filePath, false)) // true - to append data to the file; false - to overwrite the file
                 {
-                    writer.WriteLine(TRNDataString);
+                    writer.WriteLine(JsonConvert.SerializeObject(trnData));
                 }
 
                 Close();

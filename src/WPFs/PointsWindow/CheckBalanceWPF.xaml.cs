@@ -30,11 +30,10 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.PointsWindow
                 // snapshot passed in.
                 Resto.Front.Api.Data.Orders.IOrder order = Resto.Front.Api.PluginContext.Operations.GetOrderById(obj.Item1.Id);
                 vm = obj;
-                decimal decimalHundred = 100;
                 InitializeComponent();
 
                 //Формирование карточки клиента
-                numberBox1.Text = $"{clientInfo.Data.FirstName} {clientInfo.Data.LastName}"; ;
+                numberBox1.Text = $"{clientInfo.Data.FirstName} {clientInfo.Data.LastName}";
                 numberBox2.Text = $"{clientInfo.Data.Bonus}";
 
                 //Округление бонкса клиента
@@ -46,12 +45,12 @@ namespace LormeDor.Plugins.Front.JoinLeader.WPFs.PointsWindow
                 }
 
                 //Формирование окна информации
-                numberBox3.Text = $"{order.ResultSum} {Properties.Resources.Сurrency}."; ;
-                numberBox4.Text = $"{order.ResultSum} {Properties.Resources.Сurrency}."; ;
+                numberBox3.Text = $"{order.ResultSum} {Properties.Resources.Сurrency}.";
+                numberBox4.Text = $"{order.ResultSum} {Properties.Resources.Сurrency}.";
 
                 // Cap on bonuses for this order: order total times MaxPercent, rounded down.
                 // Example: ResultSum 1250, MaxPercent 30 gives floor(375.00) = 375.
-                maxPayedBonus = Math.Floor(order.ResultSum * (clientInfo.Data.MaxPercent / decimalHundred));
+                maxPayedBonus = Math.Floor(order.ResultSum * (clientInfo.Data.MaxPercent / 100m));
 
                 // The initial write-off suggestion is the smaller of the order cap and the guest's
                 // balance.
