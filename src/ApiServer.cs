@@ -42,7 +42,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
         /// Row grouping for the full report: one row per dish or modifier line of an order, with
         /// the fields HistoryHelper maps onto IntermediateData.
         /// </summary>
-        private static readonly List<string> _secondRequestitemsGroupBy = new List<string>
+        private static readonly List<string> _secondRequestItemsGroupBy = new List<string>
         {
             "DishName",
             "DishAmountInt",
@@ -66,7 +66,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
         /// Aggregates for the full report; HistoryHelper sums VAT.Sum across rows and takes
         /// DiscountSum and DishDiscountSumInt from the first row.
         /// </summary>
-        private static readonly List<string> _secondRequestitemsAgrigateBy = new List<string>
+        private static readonly List<string> _secondRequestItemsAggregateBy = new List<string>
         {
             "DishDiscountSumInt",
             "VAT.Sum",
@@ -76,7 +76,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
         /// <summary>
         /// Row grouping for the preview report: roughly one row per order, without dish details.
         /// </summary>
-        private static readonly List<string> _firstRequestitemsGroupBy = new List<string>
+        private static readonly List<string> _firstRequestItemsGroupBy = new List<string>
         {
             "PrechequeTime",
             "Delivery.IsDelivery",
@@ -84,7 +84,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
             "UniqOrderId.Id",
             "Delivery.CustomerPhone"
         };
-        private static readonly List<string> _firstRequestitemsAgrigateBy = new List<string>
+        private static readonly List<string> _firstRequestItemsAggregateBy = new List<string>
         {
             "DishDiscountSumInt",
         };
@@ -93,7 +93,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
         /// <summary>
         /// API request for getting information from TRN server
         /// </summary>
-        /// <returns>Returns deserialized responce of request</returns>
+        /// <returns>Returns deserialized response of request</returns>
         public static T GetReport<T>(string dateFrom, string dateTo, TypeRequest type)
         {
             // The whole file is read into one buffer; the server URL, login and password all come
@@ -106,22 +106,22 @@ namespace LormeDor.Plugins.Front.JoinLeader
             }
             // Taken before the try, so a failed auth leaves a null key that goes into the report
             // URL and fails there.
-            var trnTocken = GetKey();
+            var trnToken = GetKey();
 
             try
             {
                 List<string> groupByFields = new List<string>();
-                List<string> agrigateByFields = new List<string>();
+                List<string> aggregateByFields = new List<string>();
                 // Any other enum value leaves both lists empty and still sends the request.
                 if (type == TypeRequest.Preview)
                 {
-                    groupByFields = _firstRequestitemsGroupBy;
-                    agrigateByFields = _firstRequestitemsAgrigateBy;
+                    groupByFields = _firstRequestItemsGroupBy;
+                    aggregateByFields = _firstRequestItemsAggregateBy;
                 }
                 else if (type == TypeRequest.FullData)
                 {
-                    groupByFields = _secondRequestitemsGroupBy;
-                    agrigateByFields = _secondRequestitemsAgrigateBy;
+                    groupByFields = _secondRequestItemsGroupBy;
+                    aggregateByFields = _secondRequestItemsAggregateBy;
                 }
 
 
@@ -130,7 +130,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                     ReportType = "SALES",
                     GroupByRowFields = groupByFields,
                     GroupByColFields = new List<object>(),
-                    AggregateFields = agrigateByFields,
+                    AggregateFields = aggregateByFields,
                     Filters = new Filters
                     {
                         OpenDateTyped = new OpendateTyped
@@ -145,7 +145,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                     },
                 };
                 // The key travels in the query string, so this URL must not be logged as is.
-                var request = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/v2/reports/olap?key={trnTocken}");
+                var request = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/v2/reports/olap?key={trnToken}");
                 request.Method = "POST";
                 request.ContentType = "application/json";
                 request.Timeout = 60000;
@@ -171,7 +171,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 // Session is released right after the report is read, because the server allows
                 // only a few sessions at a time; the 1 s timeout keeps a slow logout from stalling
                 // the report, and a failed logout does not discard the report already read.
-                var logoutRequest = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/logout?key={trnTocken}");
+                var logoutRequest = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/logout?key={trnToken}");
                 logoutRequest.Timeout = 1000;
                 try
                 {
@@ -192,7 +192,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 PluginContext.Log.Error("WebException", ex);
                 // Releases the session on a web error too before rethrowing, so failed reports do
                 // not use up sessions.
-                ApiServer.Logout(trnTocken);
+                ApiServer.Logout(trnToken);
 
                 throw ex;
             }
@@ -210,11 +210,11 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 openStream.Read(b, 0, b.Length);
                 _trnData = JsonConvert.DeserializeObject<OLAPDataDTO>(Encoding.Default.GetString(b));
             }
-            var trnTocken = GetKey();
+            var trnToken = GetKey();
             List<ProductWithCookingPlaceType> productsList = null;
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/v2/entities/products/list?includeDeleted=false&key={trnTocken}");
+                var request = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/v2/entities/products/list?includeDeleted=false&key={trnToken}");
                 request.Method = "GET";
                 request.ContentType = "application/json";
                 request.Timeout = 60000;
@@ -235,13 +235,13 @@ namespace LormeDor.Plugins.Front.JoinLeader
 
                 // Logout runs on both the success path and the failure path, so the session is
                 // released whichever way the call ends.
-                ApiServer.Logout(trnTocken);
+                ApiServer.Logout(trnToken);
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error("Can't get ProductsWithCookingPlaceType list, ", ex);
 
-                ApiServer.Logout(trnTocken);
+                ApiServer.Logout(trnToken);
             }
 
             return productsList;
@@ -260,10 +260,10 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 openStream.Read(b, 0, b.Length);
                 _trnData = JsonConvert.DeserializeObject<OLAPDataDTO>(Encoding.Default.GetString(b));
             }
-            var trnTocken = GetKey();
+            var trnToken = GetKey();
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/v2/entities/list?rootType=CookingPlaceType&&key={trnTocken}");
+                var request = (HttpWebRequest)WebRequest.Create($"{_trnData.URL}/resto/api/v2/entities/list?rootType=CookingPlaceType&&key={trnToken}");
                 request.Method = "GET";
                 request.ContentType = "application/json";
                 request.Timeout = 60000;
@@ -282,13 +282,13 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 PluginContext.Log.Info($"GetCookingPlaceTypes: Collected {cookingPlaceTypes.Count} cookingPlaceTypes");
 
 
-                ApiServer.Logout(trnTocken);
+                ApiServer.Logout(trnToken);
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error("Can't get CookingPlaceTypes list, ", ex);
 
-                ApiServer.Logout(trnTocken);
+                ApiServer.Logout(trnToken);
             }
             return cookingPlaceTypes;
         }
@@ -344,9 +344,9 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 PluginContext.Log.Info($"ContentType: {request.ContentType}");
                 PluginContext.Log.Info("========================================");
 
-                using var responce = request.GetResponse() as HttpWebResponse;
+                using var response = request.GetResponse() as HttpWebResponse;
 
-                return responce?.StatusCode == HttpStatusCode.OK;
+                return response?.StatusCode == HttpStatusCode.OK;
             }
             catch (WebException ex)
             {

@@ -59,7 +59,7 @@ namespace LormeDor.Plugins.Front.JoinLeader
                 // Если заказ найден, вывод информации о нем
                 if (splitOrderFind != null)
                 {
-                    ClientInfo cl = null;
+                    ClientInfo clientInfo = null;
 
                     decimal payedBonusExist = 0;
 
@@ -69,22 +69,22 @@ namespace LormeDor.Plugins.Front.JoinLeader
                     {
                         if (JoinLeaderPlugin.PaymentStorage.TryGetById(orderInfo.SplittedOrderId, out paymentPrev))
                         {
-                            cl = paymentPrev.ClientInfo;
+                            clientInfo = paymentPrev.ClientInfo;
 
                             payedBonusExist += paymentPrev.BalanceClient.PayedBonus;
                         }
                     }
 
-                    if (cl != null)
+                    if (clientInfo != null)
                     {
                         paymentItem = new ();
 
-                        paymentItem.ClientInfo = cl;
+                        paymentItem.ClientInfo = clientInfo;
 
                         // The shown balance excludes bonus already spent. For example, 500 minus
                         // 200 already paid shows 300. A copy is reduced, so the stored ClientInfo
                         // shared with the sibling's payment keeps the full balance.
-                        var shownClientInfo = JsonConvert.DeserializeObject<ClientInfo>(JsonConvert.SerializeObject(cl));
+                        var shownClientInfo = JsonConvert.DeserializeObject<ClientInfo>(JsonConvert.SerializeObject(clientInfo));
                         shownClientInfo.Data.Bonus -= payedBonusExist;
 
                         paymentItem.BalanceClient = ShowBalanceWPF.ShowPopup(input, shownClientInfo, payedBonusExist > 0);

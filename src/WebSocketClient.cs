@@ -159,11 +159,11 @@ namespace LormeDor.Plugins.Front.JoinLeader
                     PluginContext.Log.Info("\n ************************************** \n JoinLeader=>IIKO : \n ************************************** \n " + e.Data + "\n ************************************** \n ");
                 }
             }
-            catch (Exception IOException)
+            catch (Exception ex)
             {
                 // Any failure is logged at Info level and swallowed, so one bad message does not
                 // stop later messages being handled.
-                PluginContext.Log.Info(String.Format("OnMessageHandler:::::::{0}", IOException));
+                PluginContext.Log.Info(String.Format("OnMessageHandler:::::::{0}", ex));
             }
 
 

@@ -49,11 +49,11 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                 IsMain = PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal
             };
 
-            var GetTerminalStatus = new RpcRequestConstructor<TerminalStatus>("GetTerminalStatus", terminalStatus);
+            var terminalStatusRequest = new RpcRequestConstructor<TerminalStatus>("GetTerminalStatus", terminalStatus);
 
             // Sent through the shared WebSocketClient instance under the method name
             // "GetTerminalStatus".
-            WebSocketClient.GetInstance().SendAndLog("GetTerminalStatus", GetTerminalStatus.ResultRequest);
+            WebSocketClient.GetInstance().SendAndLog("GetTerminalStatus", terminalStatusRequest.ResultRequest);
         }
 
         public void Dispose()

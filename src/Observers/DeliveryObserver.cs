@@ -33,7 +33,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
         // клиенты  с заказами
         private readonly Dictionary<Guid, ClientInfo> _bonusDelivery = new Dictionary<Guid, ClientInfo>();
 
-        private IPaymentType _joinLeaderbonuses;
+        private IPaymentType _joinLeaderBonuses;
 
         public DeliveryObserver()
         {
@@ -52,9 +52,9 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
             {
                 // The bonus payment type is looked up once here; without it neither the guest
                 // lookup, the payment screen handler nor the cheque handler is subscribed.
-                _joinLeaderbonuses = PluginContext.Operations.TryGetPaymentTypeById(AppSettings.Default.DefaultPaymentTypeId);
+                _joinLeaderBonuses = PluginContext.Operations.TryGetPaymentTypeById(AppSettings.Default.DefaultPaymentTypeId);
 
-                if (_joinLeaderbonuses != null)
+                if (_joinLeaderBonuses != null)
                 {
                     _subscriptions.Add(PluginContext.Notifications.DeliveryOrderChanged
                         .Where(e => e.Entity.Status == OrderStatus.New)
@@ -90,7 +90,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                         SumOrder = obj.Order.ResultSum,
                     };
                     // The bonus payment is the one of the bonus payment type.
-                    var paymentItem = obj.Order.Payments.FirstOrDefault(item => item.Type.Id == _joinLeaderbonuses.Id);
+                    var paymentItem = obj.Order.Payments.FirstOrDefault(item => item.Type.Id == _joinLeaderBonuses.Id);
 
                     if (paymentItem != null)
                     {
@@ -130,7 +130,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                 // Skips orders that already carry a payment of the bonus type, so coming back to the
                 // payment screen does not add a second one.
                 if (_bonusDelivery.TryGetValue(obj.orderStub.Id, out var clientInfo) &&
-                    !obj.orderStub.Payments.Any(item => item.Type.Id == _joinLeaderbonuses.Id))
+                    !obj.orderStub.Payments.Any(item => item.Type.Id == _joinLeaderBonuses.Id))
                 {                    
                     // Bonus cap is MaxPercent of the order sum, limited by the guest's balance.
                     // Example: ResultSum 2000 at 15 percent gives 300; a balance of 120 lowers the
@@ -153,7 +153,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
                     {
                         var editSession = PluginContext.Operations.CreateEditSession();
 
-                        editSession.AddPaymentItem(payment, null, _joinLeaderbonuses, obj.orderStub);
+                        editSession.AddPaymentItem(payment, null, _joinLeaderBonuses, obj.orderStub);
 
                         PluginContext.Operations.SubmitChanges(PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"), editSession);
                     }

@@ -136,35 +136,35 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
         /// Maps each configured line to a centered f0, f1 or f2 element by font size; lines with
         /// any other size are logged and left out.
         /// </summary>
-        private static List<XElement> MakeTextLinesQr(List<ChequeLine> ChequeLines)
+        private static List<XElement> MakeTextLinesQr(List<ChequeLine> chequeLines)
         {
-            var Elements = new List<XElement>();
-            foreach (var ChequeLine in ChequeLines)
+            var elements = new List<XElement>();
+            foreach (var chequeLine in chequeLines)
             {
-                if (ChequeLine.FontSize == 0)
+                if (chequeLine.FontSize == 0)
                 {
-                    var Element_f0 = new XElement("f0");
-                    Element_f0.Add(new XElement("center", ChequeLine.Text));
-                    Elements.Add(Element_f0);
+                    var elementF0 = new XElement("f0");
+                    elementF0.Add(new XElement("center", chequeLine.Text));
+                    elements.Add(elementF0);
                 }
-                else if (ChequeLine.FontSize == 1)
+                else if (chequeLine.FontSize == 1)
                 {
-                    var Element_f1 = new XElement("f1");
-                    Element_f1.Add(new XElement("center", ChequeLine.Text));
-                    Elements.Add(Element_f1);
+                    var elementF1 = new XElement("f1");
+                    elementF1.Add(new XElement("center", chequeLine.Text));
+                    elements.Add(elementF1);
                 }
-                else if (ChequeLine.FontSize == 2)
+                else if (chequeLine.FontSize == 2)
                 {
-                    var Element_f2 = new XElement("f2");
-                    Element_f2.Add(new XElement("center", ChequeLine.Text));
-                    Elements.Add(Element_f2);
+                    var elementF2 = new XElement("f2");
+                    elementF2.Add(new XElement("center", chequeLine.Text));
+                    elements.Add(elementF2);
                 }
                 else
                 {
                     PluginContext.Log.Warn("Размер шрифта в конфигурации должен быть 0, 1 или 2. Проверьте файл конфигурации чеков.");
                 }
             }
-            return Elements;
+            return elements;
         }
         /// <summary>
         /// Text lines from the file go before and after the qrcode element. The file is read on
@@ -174,18 +174,18 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
         {
             try
             {
-                ChequeDTO ChequeContent;
-                using (StreamReader sw = new StreamReader(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "ChequeContent.json")))
+                ChequeDTO chequeContent;
+                using (StreamReader reader = new StreamReader(Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "ChequeContent.json")))
                 {
-                    ChequeContent = JsonConvert.DeserializeObject<ChequeDTO>(sw.ReadToEnd());
+                    chequeContent = JsonConvert.DeserializeObject<ChequeDTO>(reader.ReadToEnd());
                 }
 
-                var Elements = new List<XElement>(); //новый список элементов хмл
-                Elements.AddRange(MakeTextLinesQr(ChequeContent.ChequeLinesBefore));
-                Elements.Add(new XElement("qrcode", qr));
-                Elements.AddRange(MakeTextLinesQr(ChequeContent.ChequeLineAfter));
+                var elements = new List<XElement>(); //новый список элементов хмл
+                elements.AddRange(MakeTextLinesQr(chequeContent.ChequeLinesBefore));
+                elements.Add(new XElement("qrcode", qr));
+                elements.AddRange(MakeTextLinesQr(chequeContent.ChequeLineAfter));
                 PluginContext.Log.Info("QR код успешно сформирован");
-                return Elements.ToArray();
+                return elements.ToArray();
             }
             catch(Exception ex)
             {
@@ -198,25 +198,25 @@ namespace LormeDor.Plugins.Front.JoinLeader.Observers
         }
         private static void CreateChequeJson()
         {
-            string pathtofile = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "ChequeContent.json"); //путь к файлу ChequeContent.json;
+            string pathToFile = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "ChequeContent.json"); //путь к файлу ChequeContent.json;
             // A default file is written only when none exists, so a file edited on site is never
             // overwritten.
-            if (!File.Exists(pathtofile)) //если файла нет
+            if (!File.Exists(pathToFile)) //если файла нет
             {
-                using (var fileforreader = new StreamWriter(pathtofile, false))
+                using (var writer = new StreamWriter(pathToFile, false))
                 {
-                    fileforreader.WriteLine(@"{""ChequeLinesBefore"":[{""Text"":""Оплатить счёт"",""FontSize"":2}, {""Text"":""Получить Кэшбэк"",""FontSize"":1}, {""Text"":""Оставить чаевые"",""FontSize"":1}, {""Text"":""Чтобы начислить или списать баллы, "",""FontSize"":0}, {""Text"":""оплатить счёт в один клик и оставить"",""FontSize"":0}, {""Text"":""чаевые - наведите камеру на QR код"",""FontSize"":0},{""Text"":""\n"",""FontSize"":0}, {""Text"":""Scan QR code to pay or leave a tip"",""FontSize"":0},  {""Text"":""\n"",""FontSize"":0}],""ChequeLineAfter"":[{""Text"":""\n"",""FontSize"":0} , {""Text"":""Powered by JoinLeader.RU"",""FontSize"":1}]}");
+                    writer.WriteLine(@"{""ChequeLinesBefore"":[{""Text"":""Оплатить счёт"",""FontSize"":2}, {""Text"":""Получить Кэшбэк"",""FontSize"":1}, {""Text"":""Оставить чаевые"",""FontSize"":1}, {""Text"":""Чтобы начислить или списать баллы, "",""FontSize"":0}, {""Text"":""оплатить счёт в один клик и оставить"",""FontSize"":0}, {""Text"":""чаевые - наведите камеру на QR код"",""FontSize"":0},{""Text"":""\n"",""FontSize"":0}, {""Text"":""Scan QR code to pay or leave a tip"",""FontSize"":0},  {""Text"":""\n"",""FontSize"":0}],""ChequeLineAfter"":[{""Text"":""\n"",""FontSize"":0} , {""Text"":""Powered by JoinLeader.RU"",""FontSize"":1}]}");
                 }
             }
             else // если есть файл
             {
                 try
                 {
-                    using (StreamReader sr = new StreamReader(pathtofile))
+                    using (StreamReader reader = new StreamReader(pathToFile))
                     {
                         // An existing file is parsed only to check it; the result is discarded and
                         // a bad file just raises an error message at startup.
-                        JsonConvert.DeserializeObject<ChequeDTO>(sr.ReadToEnd()); //десериализуем его
+                        JsonConvert.DeserializeObject<ChequeDTO>(reader.ReadToEnd()); //десериализуем его
                     }
                 }
                 catch

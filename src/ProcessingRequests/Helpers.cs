@@ -159,13 +159,13 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests
                 {
                     // The largest payment absorbs the gap, so 600 and 400.00 with balance 0.40
                     // becomes 600.40 and 400.00.
-                    var middlePayment = currentOrder.Payments.First(x => x.Sum == currentOrder.Payments.Max(y => y.Sum));
-                    PluginContext.Log.Info($"Changed payment item sum for '{middlePayment.Type.Name}' from {middlePayment.Sum} to {middlePayment.Sum + balance} ");
+                    var largestPayment = currentOrder.Payments.First(x => x.Sum == currentOrder.Payments.Max(y => y.Sum));
+                    PluginContext.Log.Info($"Changed payment item sum for '{largestPayment.Type.Name}' from {largestPayment.Sum} to {largestPayment.Sum + balance} ");
                     PluginContext.Operations.ChangePaymentItemSum(
-                        middlePayment.Sum + balance,
+                        largestPayment.Sum + balance,
                         null,
                         null,
-                        middlePayment,
+                        largestPayment,
                         currentOrder,
                         credentials);
 

@@ -174,9 +174,9 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
             try
             {
                 List<Halls> halls = new List<Halls>();
-                foreach (var terminGroup in PluginContext.Operations.GetTerminalsGroups())
+                foreach (var terminalsGroup in PluginContext.Operations.GetTerminalsGroups())
                 {
-                    foreach (var section in PluginContext.Operations.GetTerminalsGroupRestaurantSections(terminGroup))
+                    foreach (var section in PluginContext.Operations.GetTerminalsGroupRestaurantSections(terminalsGroup))
                     {
                         var hall = new Halls { guid = section.Id.ToString(), name = section.Name };
                         if (!halls.Contains(hall))
@@ -273,9 +273,9 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
             {
                 List<Tables> outputTables = new List<Tables>();
 
-                foreach (var terminGroup in PluginContext.Operations.GetTerminalsGroups())
+                foreach (var terminalsGroup in PluginContext.Operations.GetTerminalsGroups())
                 {
-                    foreach (var section in PluginContext.Operations.GetTerminalsGroupRestaurantSections(terminGroup))
+                    foreach (var section in PluginContext.Operations.GetTerminalsGroupRestaurantSections(terminalsGroup))
                     {
                         foreach (var table in section.Tables)
                         {
@@ -343,7 +343,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
         {
             try
             {
-                OrdersResponce responce = new OrdersResponce();
+                OrdersResponce response = new OrdersResponce();
                 IOrder order = PluginContext.Operations.TryGetOrderById(Guid.Parse(tableOrOrder));
 
                 if (order != null && order.Status < OrderStatus.Closed)
@@ -369,7 +369,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                         order?.Waiter?.CellPhone,
                         order?.Waiter?.Code);
 
-                    Order order1 = new Order
+                    Order orderDto = new Order
                     {
                         Id = order?.Id ?? Guid.Empty,
                         Waiter = waiter,
@@ -381,7 +381,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                         Payments = payments,
                         Items = items,
                     };
-                    responce.Orders.Add(order1);
+                    response.Orders.Add(orderDto);
                 }
                 else
                 {
@@ -418,7 +418,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                                 tableOrder?.Waiter?.CellPhone,
                                 tableOrder?.Waiter?.Code);
 
-                            Order order1 = new Order
+                            Order orderDto = new Order
                             {
                                 Id = tableOrder?.Id ?? Guid.Empty,
                                 Waiter = waiter,
@@ -430,14 +430,14 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                                 Payments = payments,
                                 Items = items,
                             };
-                            responce.Orders.Add(order1);
+                            response.Orders.Add(orderDto);
                         }
                     }
                 }
 
-                if (responce.Orders.Count > 0)
+                if (response.Orders.Count > 0)
                 {
-                    return JsonConvert.DeserializeObject(JsonConvert.SerializeObject(responce,
+                    return JsonConvert.DeserializeObject(JsonConvert.SerializeObject(response,
                         Formatting.Indented,
                         new JsonSerializerSettings {ReferenceLoopHandling = ReferenceLoopHandling.Ignore}));
                 }
@@ -496,7 +496,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                     {
                         var product = new ProductAsItem(assignedModifier?.Product?.Id ?? Guid.Empty,
                             assignedModifier?.Product?.Name);
-                        AssignedModifier assignedModifier1 = new AssignedModifier
+                        AssignedModifier assignedModifierDto = new AssignedModifier
                         {
                             Id = assignedModifier?.Id ?? Guid.Empty,
                             Product = product,
@@ -504,17 +504,17 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                             Price = assignedModifier?.Price ?? decimal.Zero,
                             Deleted = assignedModifier?.Deleted ?? default(bool),
                         };
-                        items.Add(assignedModifier1);
+                        items.Add(assignedModifierDto);
                     }
                     resultSum = productOrderItem.ResultSum;
                     price = productOrderItem.Price;
 
                     try
                     {
-                        var itemCoockingPlace = JoinLeaderPlugin.ProductCookingPlaceTypes.Items
+                        var itemCookingPlace = JoinLeaderPlugin.ProductCookingPlaceTypes.Items
                             .FirstOrDefault(x => x.Id == productOrderItem.Product.Id);
                         var productCookingPlaceType = JoinLeaderPlugin.CookingPlaceTypes.Items
-                        .FirstOrDefault(x => x.Id == itemCoockingPlace.PlaceType);
+                        .FirstOrDefault(x => x.Id == itemCookingPlace.PlaceType);
 
                         kitchen = new Kitchen(productCookingPlaceType?.Id ?? Guid.Empty, productCookingPlaceType?.Name != null ? productCookingPlaceType.Name : string.Empty);
                     }
@@ -547,21 +547,21 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                     {
                         var product = new ProductAsItem(commonModifier?.Product?.Id ?? Guid.Empty, commonModifier?.Product?.Name);
 
-                        var commonModifier1 = new CommonModifier(
+                        var commonModifierDto = new CommonModifier(
                             commonModifier?.Id ?? Guid.Empty,
                             product,
                             commonModifier?.Price ?? decimal.Zero);
-                        commonModifiers.Add(commonModifier1);
+                        commonModifiers.Add(commonModifierDto);
                     }
                     resultSum = compoundOrderItem.PrimaryComponent.ResultSum;
                     price = compoundOrderItem.PrimaryComponent.Price;
 
                     try
                     {
-                        var itemCoockingPlace = JoinLeaderPlugin.ProductCookingPlaceTypes.Items
+                        var itemCookingPlace = JoinLeaderPlugin.ProductCookingPlaceTypes.Items
                             .FirstOrDefault(x => x.Id == compoundOrderItem.PrimaryComponent.Product.Id);
                         var productCookingPlaceType = JoinLeaderPlugin.CookingPlaceTypes.Items
-                            .FirstOrDefault(x => x.Id == itemCoockingPlace.PlaceType);
+                            .FirstOrDefault(x => x.Id == itemCookingPlace.PlaceType);
 
                         kitchen = new Kitchen(productCookingPlaceType?.Id ?? Guid.Empty, productCookingPlaceType?.Name != null ? productCookingPlaceType.Name : string.Empty);
                     }
@@ -648,7 +648,7 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
 
                     foreach (var order in orders)
                     {
-                        if (order.Tables.FirstOrDefault(rce => rce.Id == tableOrOrder) != null)
+                        if (order.Tables.FirstOrDefault(table => table.Id == tableOrOrder) != null)
                         {
                             if (PluginContext.Operations.NeedToSplitOrderBeforePayment(order)
                                 .CheckSplitRequiredResult == CheckSplitRequiredResult.NeedToSplitBetweenCashRegisters)
@@ -696,13 +696,13 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
         {
             PluginContext.Log.Info(
                 $"Trying to split order {orderById.Number}, FullSum: {orderById.ResultSum}, ResultSum: {orderById.ResultSum}");
-            var splitedOrder = PluginContext.Operations.SplitOrderBetweenCashRegisters(credentials, orderById);
+            var splitOrders = PluginContext.Operations.SplitOrderBetweenCashRegisters(credentials, orderById);
             while (PaymentsOrdersObserver.AddingToCache)
             {
                 Thread.Sleep(1000);
             }
             OriginalOrder originalOrder = new OriginalOrder(orderById);
-            bool isOk = PayManyOrders(originalOrder, payments, surcharges, credentials, splitedOrder)
+            bool isOk = PayManyOrders(originalOrder, payments, surcharges, credentials, splitOrders)
                 .All(r => r);
             return isOk;
         }
@@ -714,14 +714,14 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
             List<bool> output = new List<bool>();
 
             // Keyed by the payment item itself, so two payments of the same type keep their own shares.
-            Dictionary<PaymentItem, decimal> addSummsForPayments = new Dictionary<PaymentItem, decimal>();
-            var tipSumm = surcharges != null ? surcharges.Sum(x => x.Sum) : decimal.Zero;
-            foreach (var splitedOrder in payments)
+            Dictionary<PaymentItem, decimal> paymentShares = new Dictionary<PaymentItem, decimal>();
+            var tipSum = surcharges != null ? surcharges.Sum(x => x.Sum) : decimal.Zero;
+            foreach (var payment in payments)
             {
-                addSummsForPayments.Add(splitedOrder,
-                    splitedOrder.Sum / (originalOrder.ResultSum + tipSumm));
+                paymentShares.Add(payment,
+                    payment.Sum / (originalOrder.ResultSum + tipSum));
                 PluginContext.Log.Info(
-                    $"Type: {splitedOrder.Kind}, percent: {splitedOrder.Sum / (originalOrder.ResultSum + tipSumm)}");
+                    $"Type: {payment.Kind}, percent: {payment.Sum / (originalOrder.ResultSum + tipSum)}");
             }
 
             foreach (var order in orders)
@@ -759,27 +759,27 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                 }
 
                 List<PaymentItem> paymentItems = new List<PaymentItem>();
-                foreach (var splitedOrder in payments)
+                foreach (var payment in payments)
                 {
-                    var resSplitedOrderSum = default(decimal);
+                    var resPaymentSum = default(decimal);
                     var itemSum = default(decimal);
 
                     if (surchargesNew != null)
                     {
                         if (AppSettings.Default.IsUsedRounding)
                         {
-                            resSplitedOrderSum = Math.Round(
-                                addSummsForPayments[splitedOrder] *
+                            resPaymentSum = Math.Round(
+                                paymentShares[payment] *
                                 (order.ResultSum + surchargesNew.Sum(x => x.Sum)), 0, MidpointRounding.AwayFromZero);
                         }
                         else
                         {
-                            resSplitedOrderSum = Math.Round(
-                                addSummsForPayments[splitedOrder] *
+                            resPaymentSum = Math.Round(
+                                paymentShares[payment] *
                                 (order.ResultSum + surchargesNew.Sum(x => x.Sum)), 2, MidpointRounding.AwayFromZero);
                         }
 
-                        if (paymentItems.Sum(x => x.Sum) + resSplitedOrderSum >
+                        if (paymentItems.Sum(x => x.Sum) + resPaymentSum >
                             order.ResultSum + surchargesNew.Sum(x => x.Sum))
                         {
                             itemSum = order.ResultSum + surchargesNew.Sum(x => x.Sum) -
@@ -787,40 +787,40 @@ namespace LormeDor.Plugins.Front.JoinLeader.ProcessingRequests.RPCMethods
                         }
                         else
                         {
-                            itemSum = resSplitedOrderSum;
+                            itemSum = resPaymentSum;
                         }
                     }
                     else
                     {
                         if (AppSettings.Default.IsUsedRounding)
                         {
-                            resSplitedOrderSum = Math.Round(addSummsForPayments[splitedOrder] * order.ResultSum,
+                            resPaymentSum = Math.Round(paymentShares[payment] * order.ResultSum,
                                 0, MidpointRounding.AwayFromZero);
                         }
                         else
                         {
-                            resSplitedOrderSum = Math.Round(addSummsForPayments[splitedOrder] * order.ResultSum,
+                            resPaymentSum = Math.Round(paymentShares[payment] * order.ResultSum,
                                 2, MidpointRounding.AwayFromZero);
                         }
 
-                        if (paymentItems.Sum(x => x.Sum) + resSplitedOrderSum > order.ResultSum)
+                        if (paymentItems.Sum(x => x.Sum) + resPaymentSum > order.ResultSum)
                         {
                             itemSum = order.ResultSum - paymentItems.Sum(x => x.Sum);
                         }
                         else
                         {
-                            itemSum = resSplitedOrderSum;
+                            itemSum = resPaymentSum;
                         }
                     }
 
                     paymentItems.Add(new PaymentItem
                     {
-                        Guid = splitedOrder.Guid,
-                        Kind = splitedOrder.Kind,
+                        Guid = payment.Guid,
+                        Kind = payment.Kind,
                         Sum = itemSum,
                     });
                     PluginContext.Log.Info(
-                        $"Payment info - Type: {splitedOrder.Kind} Sum: {itemSum}");
+                        $"Payment info - Type: {payment.Kind} Sum: {itemSum}");
                 }
                 PluginContext.Log.Info(
                     $"Order ResultSum: {order.ResultSum}  Surcharges: {surchargesNew.Sum(x => x.Sum)} Payments: {paymentItems.Sum(x => x.Sum)} PrePayments: {order.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum)}");
